@@ -2,8 +2,6 @@ namespace LormeMex.AzureStorageProvider
 {
     using System;
 
-    using Microsoft.ServiceHosting.ServiceRuntime;
-
     using System.IO;
     using System.Collections.Specialized;
 
