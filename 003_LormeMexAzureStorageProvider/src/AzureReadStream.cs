@@ -44,7 +44,7 @@ namespace LormeMex.AzureStorageProvider
                     if (result.Length >= count)
                         break;
                     long end = start + dataObject.Size;
-                    if (_position >= start && _position < end)
+                    if (_position < end)
                     {
                         if (dataObject != _current)
                         {

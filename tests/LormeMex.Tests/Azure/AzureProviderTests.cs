@@ -80,6 +80,8 @@ namespace LormeMex.Tests.Azure
             p.Write(stream, content, 5);
             p.RollbackWrite(stream);
             Assert.Equal(new[] { file }, p.Files(docs));
+            Assert.Equal(12, Container.ListBlobs("F", false).Count());
+            Assert.Equal(4, Container.ListBlobs("D", false).Count());
             Assert.Throws<MissingStreamException>(() => p.CommitWrite(stream));
 
             // A second provider on the container finds all by id; the first sees its changes after FolderRefresh.
