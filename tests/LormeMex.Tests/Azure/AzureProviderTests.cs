@@ -11,8 +11,8 @@ namespace LormeMex.Tests.Azure
     /// <summary>The Azure provider against Azurite (tests/run.sh starts it), in a container of its own per test.</summary>
     public class AzureProviderTests : IDisposable
     {
-        internal const string Account = "devstoreaccount1", Endpoint = "http://127.0.0.1:10000/devstoreaccount1";
-        internal const string Key = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
+        const string Account = "devstoreaccount1", Endpoint = "http://127.0.0.1:10000/devstoreaccount1";
+        const string Key = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
         readonly string _container = "lormemex-azure-" + Guid.NewGuid().ToString("N");
 
         // The settings handed over as ExtensionInitialize would read them.
