@@ -8,7 +8,7 @@ namespace LormeMex.Auditor
 	/// </summary>
 	internal abstract class Audit 
 	{
-        internal static string AuditWebSite = "http://audit.example";
+        internal static string AuditWebSite = System.Configuration.ConfigurationManager.AppSettings["AuditWebSite"] ?? "http://audit.example";
         internal Audit (AuditTypeEnum type)
         {
             _type = type; 
