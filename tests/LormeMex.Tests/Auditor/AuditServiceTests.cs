@@ -1,0 +1,47 @@
+namespace LormeMex.Tests.Auditor
+{
+    using System;
+    using System.Configuration;
+    using System.Linq;
+    using System.Threading;
+    using LormeMex.Auditor;
+    using LormeMex.Stubs;
+    using Xunit;
+
+    public class AuditServiceTests
+    {
+        // AuditService's queue and timer are shared by the process, so one stand-in serves every test.
+        static readonly AuditSite Site = new AuditSite(ConfigurationManager.AppSettings["AuditWebSite"] + "/");
+        readonly IAuditService _audit = new AuditService();
+        readonly Guid _a = Guid.NewGuid(), _b = Guid.NewGuid(), _c = Guid.NewGuid();
+
+        static bool Reached(string path)
+        {
+            return SpinWait.SpinUntil(() => Site.Paths.Contains(path), TimeSpan.FromSeconds(10));
+        }
+
+        [Fact]
+        public void EachAuditReachesTheSiteWithThePathItsProcessBuilds()
+        {
+            _audit.ApplicationInitializeAudit(_a, "Acme & Sons", @"CORP\jo doe");
+            _audit.FileAudit(_a, _b, _c);
+            _audit.FileSizeAudit(_c, 1048576);
+            _audit.DeleteFileAudit(_c);
+
+            Assert.True(Reached("/Audit/ApplicationInitialize/" + _a + "/Acme+%26+Sons/CORP%5cjo+doe"));
+            Assert.True(Reached("/Audit/File/" + _a + "/" + _b + "/" + _c));
+            Assert.True(Reached("/Audit/FileSize/" + _c + "/1048576"));
+            Assert.True(Reached("/Audit/FileDelete/" + _c));
+        }
+
+        [Fact]
+        public void ExtensionInitializeSendsNothingOffWindowsAndItemsBehindItStillGoOut()
+        {
+            _audit.ExtensionInitializeAudit(_a, _b, _c, 1, 2, 3, 4);
+            _audit.DeleteFileAudit(_c);
+
+            Assert.True(Reached("/Audit/FileDelete/" + _c));
+            Assert.DoesNotContain(Site.Paths, p => p.StartsWith("/Audit/ExtensionInitialize/" + _a, StringComparison.Ordinal));
+        }
+    }
+}
