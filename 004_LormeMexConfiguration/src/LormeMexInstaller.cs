@@ -130,7 +130,7 @@ namespace LormeMex.Configuration
 			}
 
 			List<string> extensions = new List<string>();
-			using (RegistryKey local = Registry.LocalMachine)
+			using (RegistryKey local = Registry.CurrentUser)
 			{
 				using (RegistryKey extensionsKey = local.OpenSubKey(String.Format(CultureInfo.InvariantCulture, "{0}\\Extensions", RegistryKey), RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
@@ -388,11 +388,11 @@ namespace LormeMex.Configuration
 					{
 						extKey.DeleteValue(String.Format(CultureInfo.InvariantCulture, "{{{0}}}", extension.ToString().ToUpper(CultureInfo.InvariantCulture)));
 					}
-					// Only the 000214E6 Cached value is removed here, so the 000214E8 value
-					// written at registration remains.
+					// Both Cached values written at registration, 000214E6 and 000214E8, are removed.
 					using (RegistryKey extKey = user.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Shell Extensions\Cached", RegistryKeyPermissionCheck.ReadWriteSubTree))
 					{
 						extKey.DeleteValue(String.Format(CultureInfo.InvariantCulture, "{{{0}}} {{000214E6-0000-0000-C000-000000000046}} 0x401", extension.ToString().ToUpper(CultureInfo.InvariantCulture)));
+						extKey.DeleteValue(String.Format(CultureInfo.InvariantCulture, "{{{0}}} {{000214E8-0000-0000-C000-000000000046}} 0x401", extension.ToString().ToUpper(CultureInfo.InvariantCulture)));
 					}
 				}
 				catch (ArgumentException)
