@@ -1,0 +1,41 @@
+using System;
+using System.IO.IsolatedStorage;
+using System.Security.Policy;
+using System.Xml;
+using LormeMex.Configuration;
+using Xunit;
+
+namespace LormeMex.Tests.Configuration
+{
+	public class UserStorageTests
+	{
+		[Fact]
+		public void TheDefaultDocumentHoldsTheVersionElement()
+		{
+			Assert.Equal("<?xml version=\"1.0\"?><LormeMex><V1.0 /></LormeMex>", ((XmlDocument)UserStorage.DefaultXmlDocument()).OuterXml);
+		}
+
+		[Fact]
+		public void SettingsReadBackBeforeSaveAndMissingNamesReadNull()
+		{
+			Guid id = Guid.NewGuid();
+			var storage = new UserStorage(id);
+			try
+			{
+				Assert.Null(storage["Bucket"]);
+				storage["Bucket"] = "first";
+				storage["Bucket"] = "second";
+				storage["Region"] = "eu";
+				Assert.Equal("second", storage["Bucket"]);
+				Assert.Equal("eu", storage["Region"]);
+				Assert.Null(storage["not a name"]);
+			}
+			finally
+			{
+				// Reading made an empty file in LormeMex.Configuration's store.
+				using (var store = IsolatedStorageFile.GetStore(IsolatedStorageScope.User | IsolatedStorageScope.Assembly, null, null, typeof(UserStorage).Assembly.Evidence, typeof(Url)))
+					store.DeleteFile(RegistryLayout.Upper(id));
+			}
+		}
+	}
+}
