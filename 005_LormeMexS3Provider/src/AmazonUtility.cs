@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web;
 
 namespace LormeMex.S3Provider
 {
@@ -77,7 +76,9 @@ namespace LormeMex.S3Provider
             using (HMACSHA1 hmac = new HMACSHA1(Encoding.UTF8.GetBytes(secretAccessKey)))
             {
                 string signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(data)));
-                return urlEncode ? HttpUtility.UrlEncode(signature) : signature;
+                // Uri's escaping, not HttpUtility's: under Mono the latter swaps in System.Web's
+                // configuration, and the program's appSettings (AmazonUrl) are lost.
+                return urlEncode ? Uri.EscapeDataString(signature) : signature;
             }
         }
 

@@ -516,7 +516,7 @@ namespace LormeMex.S3Provider
             {
                 LoadMetadata();
                 if (!_metadata.ContainsKey("name"))
-                    throw new ProviderException(new Guid("23A3046B-E643-4f99-9EFF-9083E9624689"), string.Format("The MetaData For {0} Doesn't Contain The Key compressedsize", Key));
+                    throw new ProviderException(new Guid("23A3046B-E643-4f99-9EFF-9083E9624689"), string.Format("The MetaData For {0} Doesn't Contain The Key name", Key));
                 return (string)_metadata["name"];
             }
         }

@@ -79,6 +79,8 @@ namespace LormeMex.S3Provider
             lock (_lock)
             {
                 _file.Folder.Delete(_file);
+                // Rolled back once: the finalizer must not delete it again.
+                GC.SuppressFinalize(this);
             }
         }
 
