@@ -211,7 +211,8 @@ namespace LormeMex.S3Provider
         }
 
         /// <summary>
-        /// The object's x-amz-meta-* headers under their lower-case names, and its Last-Modified.
+        /// The object's x-amz-meta-* headers under their lower-case names, and its Last-Modified
+        /// in UTC, as the records keep their dates.
         /// </summary>
         internal SortedList KeyGetMetadata(string key, out DateTime lastModified)
         {
@@ -221,7 +222,7 @@ namespace LormeMex.S3Provider
                 foreach (string name in response.Headers.AllKeys)
                     if (name.StartsWith("x-amz-meta-", StringComparison.OrdinalIgnoreCase))
                         metadata[name.Substring("x-amz-meta-".Length).ToLowerInvariant()] = response.Headers[name];
-                lastModified = response.LastModified;
+                lastModified = response.LastModified.ToUniversalTime();
                 return metadata;
             }
         }
@@ -257,7 +258,7 @@ namespace LormeMex.S3Provider
         internal DateTime KeyGetLastModified(string key)
         {
             using (HttpWebResponse response = Send("HEAD", key, null, null, null, null))
-                return response.LastModified;
+                return response.LastModified.ToUniversalTime();
         }
 
         #endregion

@@ -78,6 +78,7 @@ namespace LormeMex.Tests.S3
             Guid f = WriteFile(sub, "a.txt", "hello ", "wor", "ld");
 
             Assert.Contains(sub, p.Folders(Guid.Empty));
+            Assert.DoesNotContain(Guid.Empty, p.Folders(Guid.Empty));
             Assert.Equal(new[] { f }, p.Files(sub));
             Assert.Equal(sub, p.FindFolder(Guid.Empty, subName.ToUpper()));
             Assert.True(p.DoesFolderExist(Guid.Empty, subName.ToLower()));
@@ -93,8 +94,8 @@ namespace LormeMex.Tests.S3
             Assert.Equal("S3Test\\" + subName + "\\a.txt", p.FileGetPath(f));
             Assert.Equal(11, p.FileGetSize(f));
             Assert.Equal(11, p.FileGetSizeInStore(f));
-            foreach (DateTime date in new[] { p.FileGetCreatedDate(f), p.FileGetLastAccessedDate(f), p.FileGetLastModifiedDate(f).ToUniversalTime(),
-                p.FolderGetCreatedDate(sub), p.FolderGetLastAccessedDate(sub), p.FolderGetLastModifiedDate(sub).ToUniversalTime() })
+            foreach (DateTime date in new[] { p.FileGetCreatedDate(f), p.FileGetLastAccessedDate(f), p.FileGetLastModifiedDate(f),
+                p.FolderGetCreatedDate(sub), p.FolderGetLastAccessedDate(sub), p.FolderGetLastModifiedDate(sub) })
                 Assert.InRange(date, start, DateTime.UtcNow.AddSeconds(1));
 
             Guid r = p.BeginRead(f);

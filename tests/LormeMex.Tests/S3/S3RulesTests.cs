@@ -4,7 +4,10 @@ using Xunit;
 
 namespace LormeMex.Tests.S3
 {
-    public class AmazonUtilityTests
+    /// <summary>
+    /// Request signing, bucket names and how Amazon's errors end.
+    /// </summary>
+    public class S3RulesTests
     {
         /// <summary>
         /// A request whose Date header can be set as Amazon's example gives it.
@@ -38,6 +41,16 @@ namespace LormeMex.Tests.S3
                 AmazonUtility.MakeCanonicalString("bucket", "", AmazonUtility.NewSingleParam("location"), request));
             Assert.EndsWith("\n/", AmazonUtility.MakeCanonicalString("", "", null, request));
             Assert.EndsWith(" GMT", AmazonUtility.GetHttpDate());
+        }
+
+        [Fact]
+        public void AmazonErrorsEndInCredentialsOrProviderExceptions()
+        {
+            var error = new AmazonException(new WebException("no answer"));
+            Assert.Throws<CredentialsException>(() => LormeMexS3Provider.HandleAmazonS3Exception("Client.SignatureDoesNotMatch", error));
+            Assert.IsType<ProviderException>(Record.Exception(() => LormeMexS3Provider.HandleAmazonS3Exception(error.ClientCode, error)));
+            Assert.True(LormeMexS3Provider.IsCredentialsCode("Client.InvalidAccessKeyId") && LormeMexS3Provider.IsTerminalCode("Client.NoSuchKey"));
+            Assert.False(LormeMexS3Provider.IsCredentialsCode(error.ClientCode) || LormeMexS3Provider.IsTerminalCode(error.ClientCode));
         }
 
         [Theory]
