@@ -540,13 +540,14 @@ namespace LormeMex.S3Provider
         }
 
         /// <summary>
-        /// Reads "bucket", "accessKeyId" and "secretAccessKey" through the extension's installer.
+        /// Reads "bucket", "accessKeyId" and "secretAccessKey" through the extension's installer; a
+        /// secret the credentials dialog was not to save comes from what it kept for this process.
         /// </summary>
         public void ExtensionInitialize(Guid extension)
         {
             _extension = extension;
             ILormeMexInstallation installer = LormeMexInstaller.GetInstallerFromExtensionId(extension);
-            Initialize(installer.GetExtensionSetting(extension, "bucket"), installer.GetExtensionSetting(extension, "accessKeyId"), installer.GetExtensionSetting(extension, "secretAccessKey"));
+            Initialize(installer.GetExtensionSetting(extension, "bucket"), installer.GetExtensionSetting(extension, "accessKeyId"), LormeMexS3Credentials.SecretAccessKey(installer, extension));
         }
 
         /// <summary>
