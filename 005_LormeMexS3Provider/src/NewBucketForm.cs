@@ -85,6 +85,8 @@ namespace LormeMex.S3Provider
             // Selecting the first item up front means LocationConstraint never sees a null
             // selection.
             locationComboBox.SelectedIndex = 0;
+            // OK stays disabled until the name keeps the bucket rules.
+            SetControlStates();
         }
 
         void okButton_Click(object sender, EventArgs e)
