@@ -140,7 +140,7 @@ namespace LormeMex.AzureStorageProvider
                 LoadMetadata();
                 if (string.IsNullOrEmpty(_metadata["name"]))
                     throw new ProviderException(new Guid("23A3046B-E643-4f99-9EFF-9083E9624689"),
-                                                string.Format("The MetaData For {0} Doesn't Contain The Key compressedSize", Key));
+                                                string.Format("The MetaData For {0} Doesn't Contain The Key name", Key));
                 else
                     return _metadata["name"];
             }
