@@ -11,7 +11,7 @@ if [ ${#need[@]} -gt 0 ]; then
 	apt-get update -qq
 	DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
-command -v moto_server >/dev/null || { echo "moto_server (moto 5.2.1) is not on PATH" >&2; exit 1; }
+python3 -c "import moto" 2>/dev/null || { echo "moto (5.2.1) is not installed for python3" >&2; exit 1; }
 [ -x tests/node_modules/.bin/azurite-blob ] || (cd tests && npm ci --silent --no-audit --no-fund)
 
 # Ports match tests/LormeMex.Tests/App.config.
@@ -24,7 +24,13 @@ trap cleanup EXIT
 
 export DISPLAY=:99
 Xvfb :99 -screen 0 1280x1024x24 -nolisten tcp >"$work/xvfb.log" 2>&1 & pids+=($!)
-moto_server -H 127.0.0.1 -p "$S3_PORT" >"$work/moto.log" 2>&1 & pids+=($!)
+# moto_server's own S3 app, served alone: moto_server's dispatcher guesses the service from the
+# Authorization header and misroutes a signature version 2 header whose signature holds four slashes.
+python3 -c "
+from moto.moto_server.werkzeug_app import create_backend_app
+from werkzeug.serving import run_simple
+run_simple('127.0.0.1', $S3_PORT, create_backend_app('s3'), threaded=True)
+" >"$work/moto.log" 2>&1 & pids+=($!)
 tests/node_modules/.bin/azurite-blob --silent --location "$work/azurite" --blobHost 127.0.0.1 --blobPort "$AZURE_PORT" >"$work/azurite.log" 2>&1 & pids+=($!)
 
 wait_port() {
