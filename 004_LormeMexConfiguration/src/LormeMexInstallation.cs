@@ -168,7 +168,7 @@ namespace LormeMex.Configuration {
                     return null;
                 }
 
-                return node.InnerXml;
+                return node.Value;
             }
 
             set {
@@ -179,7 +179,7 @@ namespace LormeMex.Configuration {
                     if(node == null) {
                         Version.AppendChildElement(null, name, null, value);
                     } else {
-                        node.InnerXml = value;
+                        node.SetValue(value);
                     }
                 } 
                 catch(XPathException) {

@@ -132,7 +132,7 @@ namespace LormeMex.Configuration
 			List<string> extensions = new List<string>();
 			using (RegistryKey local = Registry.CurrentUser)
 			{
-				using (RegistryKey extensionsKey = local.OpenSubKey(String.Format(CultureInfo.InvariantCulture, "{0}\\Extensions", RegistryKey), RegistryKeyPermissionCheck.ReadWriteSubTree))
+				using (RegistryKey extensionsKey = local.CreateSubKey(String.Format(CultureInfo.InvariantCulture, "{0}\\Extensions", RegistryKey), RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
 					// Matching extensions are collected first and removed afterwards, so the
 					// subkeys are not deleted while this key is still being enumerated.
@@ -431,7 +431,7 @@ namespace LormeMex.Configuration
 		{
 			try
 			{
-				foreach (Guid guid in LormeMexConfig.Extensions())
+				foreach (Guid guid in Extensions())
 					UnregisterExtension(guid);
 			}
 			catch (ConfigurationErrorsException)
@@ -646,6 +646,8 @@ namespace LormeMex.Configuration
 						{
 							using (RegistryKey providerKey = providerRegistryKey.OpenSubKey(providerId.ToString().ToUpper(CultureInfo.InvariantCulture), RegistryKeyPermissionCheck.ReadSubTree))
 							{
+								if (providerKey == null)
+									return null;
 								// The Assembly value is the name string stored by
 								// RegisterProvider, and it is loaded by name, not by path.
 								string providerAssembly = (string)providerKey.GetValue("Assembly");

@@ -53,6 +53,18 @@ namespace LormeMex.Tests.Configuration
 		}
 
 		[Fact]
+		public void UninstallWhereNoExtensionWasEverAddedRemovesTheProviders()
+		{
+			using (var layout = new RegistryLayout())
+			{
+				layout.Provider(_provider, "Test Provider", "Test", string.Empty);
+				RegistryLayout.NoExtensions();
+				LormeMexInstaller.Uninstall();
+				Assert.Empty(LormeMexConfig.Providers());
+			}
+		}
+
+		[Fact]
 		public void ProviderNamesComeFromItsKeyOrAreEmpty()
 		{
 			Guid unnamed = Guid.NewGuid();

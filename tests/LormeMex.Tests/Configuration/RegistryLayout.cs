@@ -112,6 +112,14 @@ namespace LormeMex.Tests.Configuration
 		}
 
 		/// <summary>
+		/// Leaves the user without the Extensions key, as before any extension was added; refuses when it holds one.
+		/// </summary>
+		internal static void NoExtensions()
+		{
+			Registry.CurrentUser.DeleteSubKey(Product + @"\Extensions", false);
+		}
+
+		/// <summary>
 		/// The extension's entries still in the registry.
 		/// </summary>
 		internal static List<string> Remaining(Guid id)

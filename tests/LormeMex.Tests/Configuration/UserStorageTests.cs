@@ -16,7 +16,7 @@ namespace LormeMex.Tests.Configuration
 		}
 
 		[Fact]
-		public void SettingsReadBackBeforeSaveAndMissingNamesReadNull()
+		public void SettingsReadBackAsWrittenAndMissingNamesReadNull()
 		{
 			Guid id = Guid.NewGuid();
 			var storage = new UserStorage(id);
@@ -29,6 +29,10 @@ namespace LormeMex.Tests.Configuration
 				Assert.Equal("second", storage["Bucket"]);
 				Assert.Equal("eu", storage["Region"]);
 				Assert.Null(storage["not a name"]);
+				storage["Folder"] = "Acme & Sons";
+				Assert.Equal("Acme & Sons", storage["Folder"]);
+				storage["Folder"] = "R&D <1>";
+				Assert.Equal("R&D <1>", storage["Folder"]);
 			}
 			finally
 			{

@@ -38,6 +38,20 @@ namespace LormeMex.Tests.Tools
 		}
 
 		[Fact]
+		public void UninstallProviderWithoutExtensionsRemovesItAndAnUnknownIdChangesNothing()
+		{
+			using (var layout = new RegistryLayout())
+			{
+				layout.Provider(Installation.Id, "Tools Test Provider", "Tools Test", typeof(Installation).Assembly.FullName);
+				RegistryLayout.NoExtensions();
+				new ProviderInstaller().UninstallProvider(Guid.NewGuid().ToString());
+				Assert.Contains(Installation.Id, LormeMexConfig.Providers());
+				new ProviderInstaller().UninstallProvider(Installation.Id.ToString());
+				Assert.DoesNotContain(Installation.Id, LormeMexConfig.Providers());
+			}
+		}
+
+		[Fact]
 		public void InstallProviderFromFileRefusesMissingFiles()
 		{
 			string present = typeof(Installation).Assembly.Location;
