@@ -82,7 +82,7 @@ namespace LormeMex.AzureStorageProvider
                     properties.ContentLength = long.Parse(node["Properties"]["Content-Length"].InnerText, CultureInfo.InvariantCulture);
                     if (node["Metadata"] != null)
                         foreach (XmlNode item in node["Metadata"].ChildNodes)
-                            properties.Metadata.Add(item.Name, item.InnerText);
+                            properties.Metadata.Add(item.Name, Uri.UnescapeDataString(item.InnerText));
                     results.Add(properties);
                 }
                 XmlNode next = document.SelectSingleNode("/EnumerationResults/NextMarker");
@@ -92,7 +92,8 @@ namespace LormeMex.AzureStorageProvider
         }
 
         /// <summary>
-        /// Uploads the blob with the metadata of blobProperties and sets its LastModifiedTime from
+        /// Uploads the blob with the metadata of blobProperties, each value percent-encoded since
+        /// headers carry ASCII only (every read decodes them), and sets its LastModifiedTime from
         /// the answer. Without overwrite an existing blob is kept and the result is false.
         /// </summary>
         public bool CreateBlob(BlobProperties blobProperties, BlobContents contents, bool overwrite)
@@ -102,7 +103,7 @@ namespace LormeMex.AzureStorageProvider
             if (!overwrite)
                 headers.Add("If-None-Match", "*");
             foreach (string name in blobProperties.Metadata.AllKeys)
-                headers.Add("x-ms-meta-" + name, blobProperties.Metadata[name]);
+                headers.Add("x-ms-meta-" + name, Uri.EscapeDataString(blobProperties.Metadata[name]));
             try
             {
                 blobProperties.LastModifiedTime = Send("PUT", blobProperties.Name, null, headers, contents.AsBytes(),
@@ -303,7 +304,7 @@ namespace LormeMex.AzureStorageProvider
             properties.ContentLength = long.Parse(response.Headers["Content-Length"] ?? "0", CultureInfo.InvariantCulture);
             foreach (string header in response.Headers.AllKeys)
                 if (header.StartsWith("x-ms-meta-", StringComparison.OrdinalIgnoreCase))
-                    properties.Metadata.Add(header.Substring("x-ms-meta-".Length), response.Headers[header]);
+                    properties.Metadata.Add(header.Substring("x-ms-meta-".Length), Uri.UnescapeDataString(response.Headers[header]));
             return properties;
         }
 

@@ -368,10 +368,14 @@ namespace LormeMex.AzureStorageProvider
         }
 
         /// <summary>
-        /// The folder lists its files and subfolders again when next asked.
+        /// The folder lists its files and subfolders again when next asked, and its files are
+        /// looked up again by id, so one deleted elsewhere no longer exists.
         /// </summary>
         public void FolderRefresh(Guid folder)
         {
+            foreach (AzureFile file in new List<AzureFile>(_files.Values))
+                if (file.Folder.Guid == folder)
+                    RemoveFileFromCache(file);
             GetFolder(folder).Refresh();
         }
 

@@ -211,8 +211,8 @@ namespace LormeMex.S3Provider
         }
 
         /// <summary>
-        /// The object's x-amz-meta-* headers under their lower-case names, and its Last-Modified
-        /// in UTC, as the records keep their dates.
+        /// The object's x-amz-meta-* headers under their lower-case names, their values decoded as
+        /// PutObject encodes them, and its Last-Modified in UTC, as the records keep their dates.
         /// </summary>
         internal SortedList KeyGetMetadata(string key, out DateTime lastModified)
         {
@@ -221,21 +221,22 @@ namespace LormeMex.S3Provider
                 SortedList metadata = new SortedList();
                 foreach (string name in response.Headers.AllKeys)
                     if (name.StartsWith("x-amz-meta-", StringComparison.OrdinalIgnoreCase))
-                        metadata[name.Substring("x-amz-meta-".Length).ToLowerInvariant()] = response.Headers[name];
+                        metadata[name.Substring("x-amz-meta-".Length).ToLowerInvariant()] = Uri.UnescapeDataString(response.Headers[name]);
                 lastModified = response.LastModified.ToUniversalTime();
                 return metadata;
             }
         }
 
         /// <summary>
-        /// Writes an empty object carrying the list as x-amz-meta-* headers.
+        /// Writes an empty object carrying the list as x-amz-meta-* headers. Headers carry ASCII
+        /// only, so each value goes percent-encoded.
         /// </summary>
         internal void PutObject(string key, SortedList metadata)
         {
             Action<HttpWebRequest> addMetadata = request =>
             {
                 foreach (DictionaryEntry entry in metadata)
-                    request.Headers.Add("x-amz-meta-" + entry.Key, (string)entry.Value);
+                    request.Headers.Add("x-amz-meta-" + entry.Key, Uri.EscapeDataString((string)entry.Value));
             };
             using (Send("PUT", key, null, null, addMetadata, new byte[0]))
             {

@@ -122,6 +122,37 @@ namespace LormeMex.Tests.Azure
         }
 
         [Fact]
+        public void Names_outside_ASCII_round_trip_in_this_and_a_fresh_provider()
+        {
+            var p = NewProvider();
+            Guid folder = p.CreateFolder(Guid.Empty, "Übersicht");
+            Guid stream = p.BeginWrite(folder, "café.txt");
+            p.Write(stream, new byte[1], 1);
+            Guid file = p.CommitWrite(stream);
+            foreach (var provider in new[] { p, NewProvider() })
+            {
+                // A fresh provider reads the file by id first, then lists its folder.
+                Assert.Equal(@"Azure Drive\Übersicht\café.txt", provider.FileGetPath(file));
+                Assert.Equal(folder, provider.FindFolder(Guid.Empty, "Übersicht"));
+                Assert.Equal(file, provider.FindFile(folder, "café.txt"));
+            }
+        }
+
+        [Fact]
+        public void A_file_deleted_by_another_provider_is_gone_after_FolderRefresh()
+        {
+            var p = NewProvider();
+            Guid stream = p.BeginWrite(Guid.Empty, "memo.txt");
+            p.Write(stream, new byte[1], 1);
+            Guid file = p.CommitWrite(stream);
+            Assert.True(p.FileExists(file));
+            NewProvider().DeleteFile(file);
+            p.FolderRefresh(Guid.Empty);
+            Assert.Empty(p.Files(Guid.Empty));
+            Assert.False(p.FileExists(file));
+        }
+
+        [Fact]
         public void A_wrong_account_key_is_refused()
         {
             NewProvider();

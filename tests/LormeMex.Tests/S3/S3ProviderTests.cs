@@ -110,6 +110,21 @@ namespace LormeMex.Tests.S3
         }
 
         [Fact]
+        public void NamesOutsideAsciiRoundTripInThisAndAFreshProvider()
+        {
+            Guid folder = p.CreateFolder(Guid.Empty, "Übersicht");
+            Guid f = WriteFile(folder, "café.txt", "x");
+            var fresh = S3Bucket.NewProvider(_bucket.Name);
+            fresh.ExtensionName = "S3Test";
+            foreach (LormeMexS3Provider provider in new[] { p, fresh })
+            {
+                Assert.Equal(folder, provider.FindFolder(Guid.Empty, "Übersicht"));
+                Assert.Equal(f, provider.FindFile(folder, "café.txt"));
+                Assert.Equal("S3Test\\Übersicht\\café.txt", provider.FileGetPath(f));
+            }
+        }
+
+        [Fact]
         public void RollbackWriteLeavesNoFile()
         {
             var keys = p.ListKeys("");
