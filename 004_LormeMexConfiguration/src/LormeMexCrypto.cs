@@ -90,9 +90,9 @@ namespace LormeMex.Configuration {
             byte[] KeyLenValue = new byte[4];
             byte[] IVLenValue = new byte[4];
 
-            Array.Copy(encryptedData, 0, dataLenValue, 0, 3);
-            Array.Copy(encryptedData, 4, KeyLenValue, 0, 3);
-            Array.Copy(encryptedData, 8, IVLenValue, 0, 3);
+            Array.Copy(encryptedData, 0, dataLenValue, 0, 4);
+            Array.Copy(encryptedData, 4, KeyLenValue, 0, 4);
+            Array.Copy(encryptedData, 8, IVLenValue, 0, 4);
 
             int dataLength = BitConverter.ToInt32(dataLenValue, 0);
             int keyLength = BitConverter.ToInt32(KeyLenValue, 0);

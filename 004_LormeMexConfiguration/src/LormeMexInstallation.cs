@@ -115,7 +115,7 @@ namespace LormeMex.Configuration {
         public void WriteStore(byte[] data) {
 			using(IsolatedStorageFile _file = IsolatedStorageFile.GetUserStoreForAssembly()) {
 #pragma warning disable 6034
-                using(IsolatedStorageFileStream _stream = new IsolatedStorageFileStream(FileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, _file)) {
+                using(IsolatedStorageFileStream _stream = new IsolatedStorageFileStream(FileName, FileMode.Create, FileAccess.ReadWrite, _file)) {
                     _stream.Write(data, 0, data.Length);
                 }
 #pragma warning restore 6034

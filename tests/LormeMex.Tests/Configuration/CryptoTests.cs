@@ -29,6 +29,10 @@ namespace LormeMex.Tests.Configuration
 				byte[] encrypted = LormeMexCrypto.Encrypt(Data, rsa);
 				Assert.DoesNotContain("Data long", Encoding.UTF8.GetString(encrypted));
 				Assert.Equal(Data, LormeMexCrypto.Decrypt(encrypted, rsa));
+				// Past 16 MB the length field's fourth byte counts.
+				byte[] large = new byte[16 * 1024 * 1024 + 1];
+				new Random(1).NextBytes(large);
+				Assert.Equal(large, LormeMexCrypto.Decrypt(LormeMexCrypto.Encrypt(large, rsa), rsa));
 			}
 		}
 

@@ -41,5 +41,24 @@ namespace LormeMex.Tests.Configuration
 					store.DeleteFile(RegistryLayout.Upper(id));
 			}
 		}
+
+		[Fact]
+		public void AShorterWriteReplacesALongerOne()
+		{
+			Guid id = Guid.NewGuid();
+			var storage = new UserStorage(id);
+			try
+			{
+				storage.WriteStore(new byte[400]);
+				byte[] shorter = { 1, 2, 3 };
+				storage.WriteStore(shorter);
+				Assert.Equal(shorter, storage.ReadStore());
+			}
+			finally
+			{
+				using (var store = IsolatedStorageFile.GetStore(IsolatedStorageScope.User | IsolatedStorageScope.Assembly, null, null, typeof(UserStorage).Assembly.Evidence, typeof(Url)))
+					store.DeleteFile(RegistryLayout.Upper(id));
+			}
+		}
 	}
 }
