@@ -9,6 +9,15 @@ namespace LormeMex.Tests.Configuration
 {
 	public class UserStorageTests
 	{
+		/// <summary>
+		/// Deletes the extension's file from LormeMex.Configuration's isolated store.
+		/// </summary>
+		internal static void DeleteSettingsFile(Guid id)
+		{
+			using (var store = IsolatedStorageFile.GetStore(IsolatedStorageScope.User | IsolatedStorageScope.Assembly, null, null, typeof(UserStorage).Assembly.Evidence, typeof(Url)))
+				store.DeleteFile(RegistryLayout.Upper(id));
+		}
+
 		[Fact]
 		public void TheDefaultDocumentHoldsTheVersionElement()
 		{
@@ -37,8 +46,7 @@ namespace LormeMex.Tests.Configuration
 			finally
 			{
 				// Reading made an empty file in LormeMex.Configuration's store.
-				using (var store = IsolatedStorageFile.GetStore(IsolatedStorageScope.User | IsolatedStorageScope.Assembly, null, null, typeof(UserStorage).Assembly.Evidence, typeof(Url)))
-					store.DeleteFile(RegistryLayout.Upper(id));
+				DeleteSettingsFile(id);
 			}
 		}
 
@@ -56,8 +64,7 @@ namespace LormeMex.Tests.Configuration
 			}
 			finally
 			{
-				using (var store = IsolatedStorageFile.GetStore(IsolatedStorageScope.User | IsolatedStorageScope.Assembly, null, null, typeof(UserStorage).Assembly.Evidence, typeof(Url)))
-					store.DeleteFile(RegistryLayout.Upper(id));
+				DeleteSettingsFile(id);
 			}
 		}
 	}

@@ -1,6 +1,4 @@
 using System;
-using System.IO.IsolatedStorage;
-using System.Security.Policy;
 using LormeMex.Configuration;
 using LormeMex.S3Provider;
 using Microsoft.Win32;
@@ -67,8 +65,7 @@ namespace LormeMex.Tests.S3
                 Registry.CurrentUser.DeleteSubKeyTree(path, false);
                 Registry.LocalMachine.DeleteSubKeyTree(ProviderPath(id), false);
                 // UserStorage left an empty settings file in the Configuration assembly's store.
-                using (var store = IsolatedStorageFile.GetStore(IsolatedStorageScope.User | IsolatedStorageScope.Assembly, null, null, typeof(UserStorage).Assembly.Evidence, typeof(Url)))
-                    store.DeleteFile(extension.ToString().ToUpper());
+                LormeMex.Tests.Configuration.UserStorageTests.DeleteSettingsFile(extension);
             }
         }
     }
