@@ -134,6 +134,8 @@ namespace LormeMex.Configuration
                 cspParameters.CryptoKeySecurity = null;
                 rsaCryptoServiceProvider = new RSACryptoServiceProvider(cspParameters);
             }
+            // Only the handle is released; the named container keeps its key.
+            rsaCryptoServiceProvider.Dispose();
         }
 
         /// <summary>

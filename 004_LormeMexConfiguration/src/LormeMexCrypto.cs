@@ -169,7 +169,9 @@ namespace LormeMex.Configuration {
         public static string KeyContainerName {
             get {
                 WindowsIdentity id = WindowsIdentity.GetCurrent();
-                return id.User.AccountDomainSid.ToString();
+                // A built-in account such as LocalSystem has no account domain; its own SID then
+                // names the container.
+                return (id.User.AccountDomainSid ?? id.User).ToString();
             }
         }
 

@@ -78,11 +78,9 @@ namespace LormeMex.Configuration
 									providerkey.SetValue("Credentials", String.Format(CultureInfo.InvariantCulture, "{{{0}}}", credentials.ToString().ToUpper(CultureInfo.InvariantCulture)));
 								}
 
-								// The provider CLSID has to resolve to a managed type whose
-								// assembly can be loaded. Otherwise the reflection calls below
-								// fail after the earlier values have already been written.
-								Type t = Type.GetTypeFromCLSID(provider);
-								Assembly assembly = Assembly.GetAssembly(t);
+								// The version and maker come from the provider's own assembly,
+								// loaded by the name stored above, as LoadInstaller loads it.
+								Assembly assembly = Assembly.Load(providerAssembly);
 								AssemblyName name = assembly.GetName();
 
 								if (name.Version != null)
@@ -288,14 +286,14 @@ namespace LormeMex.Configuration
 							{
 								try
 								{
-									// The Approved and Cached writes are best effort. A missing
-									// key throws FileNotFoundException, which is swallowed so the
-									// Namespace entry is still written.
+									// The Approved and Cached writes are best effort. Both keys are
+									// created when missing; a FileNotFoundException is swallowed so
+									// the Namespace entry is still written.
 									using (RegistryKey extKey = cvk.CreateSubKey("Shell Extensions\\Approved", RegistryKeyPermissionCheck.ReadWriteSubTree))
 									{
 										extKey.SetValue(String.Format(CultureInfo.InvariantCulture, "{{{0}}}", extension.ToString().ToUpper(CultureInfo.InvariantCulture)), extensionName);
 									}
-									using (RegistryKey extKey = cvk.OpenSubKey("Shell Extensions\\Cached", RegistryKeyPermissionCheck.ReadWriteSubTree))
+									using (RegistryKey extKey = cvk.CreateSubKey("Shell Extensions\\Cached", RegistryKeyPermissionCheck.ReadWriteSubTree))
 									{
 										// Each Cached value name is the extension GUID followed by
 										// an interface IID and a flag. The literal IIDs and the
@@ -350,6 +348,7 @@ namespace LormeMex.Configuration
 			if (pidlComputer == IntPtr.Zero)
 				throw new Exception("Unable to Get the PIDL For MyComputer");
 			NativeMethods.SHChangeNotify(HChangeNotifyEventID.SHCNE_UPDATEDIR, HChangeNotifyFlags.SHCNF_FLUSH, pidlComputer, IntPtr.Zero);
+			System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pidlComputer);
 		}
  
 		/// <summary>
@@ -488,6 +487,12 @@ namespace LormeMex.Configuration
 
 			System.Runtime.InteropServices.Marshal.ReleaseComObject(desktopFolder);
 			System.Runtime.InteropServices.Marshal.ReleaseComObject(shellFolder);
+			// The raw interface pointers and item-identifier lists the shell handed out are
+			// released too.
+			System.Runtime.InteropServices.Marshal.Release(ppv);
+			System.Runtime.InteropServices.Marshal.Release(pshellFolder);
+			System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pidlExt);
+			System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pidlComputer);
 
 			return sb.ToString();
 		}

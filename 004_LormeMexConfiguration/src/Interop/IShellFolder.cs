@@ -35,11 +35,11 @@ namespace LormeMex.Configuration.Interop
         int CompareIDs(IntPtr lParam, IntPtr pidl1, IntPtr pidl2);
 
         /// <summary>
-        /// riid is passed by value here, unlike the ref Guid used in BindToObject and
-        /// GetUIObjectOf.
+        /// riid is passed by reference, as the native method takes a pointer to the interface id,
+        /// like the ref Guid used in BindToObject and GetUIObjectOf.
         /// </summary>
         [PreserveSig]
-        int CreateViewObject(IntPtr hwndOwner, Guid riid, out IntPtr ppv);
+        int CreateViewObject(IntPtr hwndOwner, ref Guid riid, out IntPtr ppv);
 
         [PreserveSig]
         int GetAttributesOf(uint cidl, [MarshalAs(UnmanagedType.LPArray)] IntPtr[] apidl, ref NativeMethods.SFGAO rgfInOut);

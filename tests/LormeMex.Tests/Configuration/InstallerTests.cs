@@ -94,6 +94,45 @@ namespace LormeMex.Tests.Configuration
 		}
 
 		[Fact]
+		public void RegisterProviderStoresTheVersionAndMakerOfTheProvidersAssembly()
+		{
+			var installer = new LormeMex.AzureStorageProvider.LormeMexAzureStorageInstaller();
+			string key = RegistryLayout.Product + @"\Providers\" + RegistryLayout.Upper(installer.ProviderGuid);
+			using (var layout = new RegistryLayout())
+			{
+				layout.Key(Registry.LocalMachine, key).Dispose();
+				installer.RegisterProvider("licence");
+				Assert.Equal(installer.GetType().Assembly.GetName().Version.ToString(), RegistryLayout.Get(Registry.LocalMachine, key, "Version"));
+				Assert.Equal(Constants.CompanyName, RegistryLayout.Get(Registry.LocalMachine, key, "Manufacturer"));
+			}
+		}
+
+		[Fact]
+		public void RegisterExtensionWritesEveryEntryForAUserWithoutTheCachedKey()
+		{
+			string systemRoot = Environment.GetEnvironmentVariable("SystemRoot");
+			using (var layout = new RegistryLayout())
+			{
+				layout.Value(Registry.LocalMachine, RegistryLayout.Product, "Location", "LormeMex.dll");
+				layout.Key(Registry.ClassesRoot, "CLSID").Dispose();
+				layout.Key(Registry.CurrentUser, RegistryLayout.Shell + "Shell Extensions").Dispose();
+				layout.Key(Registry.CurrentUser, RegistryLayout.Shell + @"Explorer\MyComputer\Namespace").Dispose();
+				Environment.SetEnvironmentVariable("SystemRoot", @"C:\Windows");
+				try
+				{
+					// Off Windows it stops at the shell's refresh, after every registry write.
+					Assert.IsType<DllNotFoundException>(Record.Exception(() => LormeMexInstaller.RegisterExtension("Test Provider", "Test Drive", _extension, _provider)));
+					Assert.Equal(6, RegistryLayout.Remaining(_extension).Count);
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("SystemRoot", systemRoot);
+					LormeMexInstaller.UnregisterExtension(_extension);
+				}
+			}
+		}
+
+		[Fact]
 		public void InstallAssemblyByNameRefusesAMissingLicenseFile()
 		{
 			string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lic");

@@ -14,7 +14,7 @@ namespace LormeMex.Tests.Configuration
 	internal sealed class RegistryLayout : IDisposable
 	{
 		internal static readonly string Product = LormeMexInstaller.RegistryKey;
-		const string Shell = @"Software\Microsoft\Windows\CurrentVersion\";
+		internal const string Shell = @"Software\Microsoft\Windows\CurrentVersion\";
 		readonly Stack<Action> _undo = new Stack<Action>();
 
 		/// <summary>
