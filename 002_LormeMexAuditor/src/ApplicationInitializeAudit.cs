@@ -1,5 +1,4 @@
 using System;
-using System.Web;
 using System.Globalization;
 namespace LormeMex.Auditor 
 {
@@ -18,9 +17,9 @@ namespace LormeMex.Auditor
 
         internal override void Process()
         {
-            // Company and user names are URL-encoded because they are free text placed in path
-            // segments; the Guids need no encoding.
-            string url = string.Format (CultureInfo.InvariantCulture, "{0}/Audit/ApplicationInitialize/{1}/{2}/{3}", AuditWebSite, _applicationId, HttpUtility.UrlEncode(_companyName), HttpUtility.UrlEncode(_userName));
+            // Company and user names are escaped as path segments (a space as %20) because they
+            // are free text; the Guids need no encoding.
+            string url = string.Format (CultureInfo.InvariantCulture, "{0}/Audit/ApplicationInitialize/{1}/{2}/{3}", AuditWebSite, _applicationId, Uri.EscapeDataString(_companyName), Uri.EscapeDataString(_userName));
             Post(url);
         }
    }

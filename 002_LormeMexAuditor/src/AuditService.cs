@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.EnterpriseServices;
 using System.Runtime.InteropServices;
@@ -20,24 +21,28 @@ namespace LormeMex.Auditor
     [ProgId("LormeMex.Auditor"), ComVisible(true), Guid("C3CD9C38-6D6B-4F1A-82E8-FA2FC77D64B2"), ClassInterface(ClassInterfaceType.None)]
     public class AuditService : ServicedComponent, IAuditService
     {
-        // static queue of auditable items
-        static Queue<Audit> _auditQueue = new Queue<Audit>();
+        // static queue of auditable items, filled by callers on any thread and drained by the timer
+        static ConcurrentQueue<Audit> _auditQueue = new ConcurrentQueue<Audit>();
 
         //static timer event which processes queues
         private static Timer _timer;
         private static double _timerFrequency = 1000;
+        private static readonly object _timerLock = new object();
 
         /// <summary>
         /// Starts the shared timer on the first call; every later call finds it already running.
         /// </summary>
         private static void Initalize()
         {
-            // see if we've started up the timer        
-            if (_timer == null)
+            // see if we've started up the timer; the lock keeps two first calls from starting two
+            lock (_timerLock)
             {
-                _timer = new Timer(_timerFrequency);
-                _timer.Elapsed += new System.Timers.ElapsedEventHandler(_timer_Elapsed);
-                _timer.Enabled = true;
+                if (_timer == null)
+                {
+                    _timer = new Timer(_timerFrequency);
+                    _timer.Elapsed += new System.Timers.ElapsedEventHandler(_timer_Elapsed);
+                    _timer.Enabled = true;
+                }
             }
         }
 
@@ -51,9 +56,9 @@ namespace LormeMex.Auditor
                 // If Process throws, the loop stops and the exception leaves the handler; that
                 // item has already been dequeued and is not sent again, and items behind it wait
                 // for the next tick.
-                while (_auditQueue.Count > 0)
+                Audit a;
+                while (_auditQueue.TryDequeue(out a))
                 {
-                    Audit a = _auditQueue.Dequeue();
                     a.Process();
                 }
             }

@@ -28,10 +28,27 @@ namespace LormeMex.Tests.Auditor
             _audit.FileSizeAudit(_c, 1048576);
             _audit.DeleteFileAudit(_c);
 
-            Assert.True(Reached("/Audit/ApplicationInitialize/" + _a + "/Acme+%26+Sons/CORP%5cjo+doe"));
+            Assert.True(Reached("/Audit/ApplicationInitialize/" + _a + "/Acme%20%26%20Sons/CORP%5Cjo%20doe"));
             Assert.True(Reached("/Audit/File/" + _a + "/" + _b + "/" + _c));
             Assert.True(Reached("/Audit/FileSize/" + _c + "/1048576"));
             Assert.True(Reached("/Audit/FileDelete/" + _c));
+        }
+
+        [Fact]
+        public void AuditsFromManyThreadsAtOnceAllReachTheSite()
+        {
+            Guid file = Guid.NewGuid();
+            var start = new Barrier(8);
+            var threads = Enumerable.Range(0, 8).Select(t => new Thread(() =>
+            {
+                start.SignalAndWait();
+                for (int i = 0; i < 125; i++)
+                    _audit.FileSizeAudit(file, t * 125 + i);
+            })).ToList();
+            threads.ForEach(thread => thread.Start());
+            threads.ForEach(thread => thread.Join());
+
+            Assert.True(SpinWait.SpinUntil(() => Site.Paths.Count(p => p.StartsWith("/Audit/FileSize/" + file + "/", StringComparison.Ordinal)) == 1000, TimeSpan.FromSeconds(30)));
         }
 
         [Fact]
