@@ -96,8 +96,8 @@ namespace LormeMex.AzureStorageProvider
         }
 
         /// <summary>
-        /// Blob keys include the folder, so moving means reading the content, deleting the old blob
-        /// and creating one under the new key.
+        /// Blob keys include the folder, so moving means reading the content, creating a blob under
+        /// the new key and then deleting the old one.
         /// </summary>
         internal void Move(AzureFolder folder)
         {
@@ -115,15 +115,14 @@ namespace LormeMex.AzureStorageProvider
                 _lormeMexProvider.BlobContainer.GetBlob(Key, blobContents, true);
                 // Rewinds the stream so CreateBlob uploads from the start of what GetBlob wrote.
                 memoryStream.Position = 0;
-                // The old blob is deleted before the new one is written, so until CreateBlob
-                // returns the content exists only in this memory stream.
-                _lormeMexProvider.BlobContainer.DeleteBlob(Key);
-                // _folder must change before Key is read, or the blob would be recreated under the
-                // old key.
-                _folder = folder;
-                BlobProperties azureBlob = new BlobProperties(Key);
+                // The new blob is written before the old one is deleted, so a failed write leaves
+                // the file where it was.
+                BlobProperties azureBlob = new BlobProperties(LormeMexAzureStorageProvider.FileKey(folder, _guid));
                 azureBlob.Metadata = _metadata;
                 _lormeMexProvider.BlobContainer.CreateBlob(azureBlob, blobContents, false);
+                _lormeMexProvider.BlobContainer.DeleteBlob(Key);
+                // _folder changes only after the old blob, named by Key, is gone.
+                _folder = folder;
             }
         }
 
