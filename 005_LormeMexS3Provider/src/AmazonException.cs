@@ -32,10 +32,11 @@ namespace LormeMex.S3Provider
                {
                   XPathDocument doc = new XPathDocument(responseStream);
                   XPathNavigator xPath = doc.CreateNavigator();
+                  // An element the body lacks leaves its property null.
                   System.Xml.XPath.XPathNavigator codeNode = xPath.SelectSingleNode("//Error/Code");
-                  Code = codeNode.Value;
+                  Code = codeNode == null ? null : codeNode.Value;
                   XPathNavigator messageNode = xPath.SelectSingleNode("//Error/Message");
-                  ErrorMessage = messageNode.Value;
+                  ErrorMessage = messageNode == null ? null : messageNode.Value;
                }
                else
                   Code = webException.Status.ToString();

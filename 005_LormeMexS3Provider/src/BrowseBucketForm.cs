@@ -365,7 +365,12 @@ namespace LormeMex.S3Provider
         private void newBucketButton_Click( object sender, EventArgs e )
         {
             NewBucketForm form = new NewBucketForm( AccessKeyId, SecretAccessKey );
-            DialogResult result = form.ShowDialog();
+            DialogResult result;
+            // Bucket stays readable below once the dialog is disposed.
+            using( form )
+            {
+                result = form.ShowDialog();
+            }
             if( result != DialogResult.OK )
             {
                 return;

@@ -163,9 +163,10 @@ namespace LormeMex.S3Provider
                     // mapped constraint values.
                     byte[] byteArray = asciiEncoding.GetBytes(createBucketConfiguration.ToString().ToCharArray());
                     httpWebRequest.ContentLength = byteArray.Length;
-                    System.IO.Stream requestStream = httpWebRequest.GetRequestStream();
-                    requestStream.Write(byteArray, 0, byteArray.Length);
-                    requestStream.Close();
+                    using (System.IO.Stream requestStream = httpWebRequest.GetRequestStream())
+                    {
+                        requestStream.Write(byteArray, 0, byteArray.Length);
+                    }
                     response = (HttpWebResponse)httpWebRequest.GetResponse();
                     return;
                 }
@@ -279,6 +280,11 @@ namespace LormeMex.S3Provider
             if (disposing && components != null)
             {
                 components.Dispose();
+            }
+            // The name error balloon is not in components, so it is disposed here.
+            if (disposing && toolTip != null)
+            {
+                toolTip.Dispose();
             }
             base.Dispose(disposing);
         }

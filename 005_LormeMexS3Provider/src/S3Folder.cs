@@ -361,14 +361,20 @@ namespace LormeMex.S3Provider
         }
 
         /// <summary>
-        /// Lazily loads on first enumeration; the lock is not held while the caller iterates.
+        /// Lazily loads on first enumeration; the caller iterates over a copy taken under the lock,
+        /// which is not held while the caller iterates.
         /// </summary>
         internal IEnumerable<S3File> Files
         {
             get
             {
-                FillFileList();
-                foreach (S3File file in _fileList.Values)
+                List<S3File> files;
+                lock (_fileLock)
+                {
+                    FillFileList();
+                    files = new List<S3File>(_fileList.Values);
+                }
+                foreach (S3File file in files)
                 {
                     yield return file;
                 }
@@ -379,8 +385,13 @@ namespace LormeMex.S3Provider
         {
             get
             {
-                FillFolderList();
-                foreach (S3Folder folder in _folderList.Values)
+                List<S3Folder> folders;
+                lock (_folderLock)
+                {
+                    FillFolderList();
+                    folders = new List<S3Folder>(_folderList.Values);
+                }
+                foreach (S3Folder folder in folders)
                 {
                     yield return folder;
                 }

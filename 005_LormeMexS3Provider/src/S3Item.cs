@@ -210,8 +210,8 @@ namespace LormeMex.S3Provider
 
         internal void Rename(string fileName) { LoadMetadata(); _metadata["name"] = fileName; _metaDataDirty = true; }
         /// <summary>
-        /// Because the key embeds the parent, moving deletes the old object and writes a new one
-        /// under the new key; if the put fails after the delete, the stored record is gone.
+        /// Because the key embeds the parent, moving writes the record, naming its new parent, under
+        /// the new key and then deletes the old object; a failed put leaves the old record.
         /// </summary>
         internal void Move(S3Folder folder)
         {
@@ -220,10 +220,11 @@ namespace LormeMex.S3Provider
                 // Moving into the current parent is a no-op and sends no request.
                 if (folder.Guid == _folder.Guid) return;
                 LoadMetadata();
+                _metadata["folder"] = folder.Guid.ToString().ToUpper();
+                _lormeMexS3Provider.PutObject(LormeMexS3Provider.FolderKey(folder, _guid), _metadata);
                 _lormeMexS3Provider.DeleteObject(Key);
-                // Must change before the second Key read so PutObject targets the new location.
+                // Changes only after the old object, named by Key, is deleted.
                 _folder = folder;
-                _lormeMexS3Provider.PutObject(Key, _metadata);
             }
             catch (Exception ex) { throw ex; }  // fatal
 
@@ -317,9 +318,7 @@ namespace LormeMex.S3Provider
             }
             set
             {
-                // Here the load failure is swallowed, so with no metadata loaded the next line
-                // throws a null reference.
-                try { LoadMetadata(); } catch { }
+                LoadMetadata();
                 if (!_metadata.ContainsKey("compressed")) // are we adding or updateing
                     _metadata.Add("compressed", value.ToString()); // adding
                 else
@@ -338,7 +337,7 @@ namespace LormeMex.S3Provider
             }
             set
             {
-                try { LoadMetadata(); } catch { }
+                LoadMetadata();
                 if (!_metadata.ContainsKey("system")) // are we adding or updateing
                     _metadata.Add("system", value.ToString()); // adding
                 else
@@ -499,9 +498,10 @@ namespace LormeMex.S3Provider
                 // and the move proceeds.
                 if (folder.Guid == _folderId) return;
                 LoadMetadata();
+                // The record is written under the new key before the old object is deleted.
+                _lormeMexS3Provider.PutObject(LormeMexS3Provider.FileKey(folder, _guid), _metadata);
                 _lormeMexS3Provider.DeleteObject(Key);
                 _folderId = folder.Guid;
-                _lormeMexS3Provider.PutObject(Key, _metadata);
             }
             catch (Exception ex) { throw ex; }  // fatal
 

@@ -94,6 +94,15 @@ namespace LormeMex.S3Provider
                 response = (HttpWebResponse)request.GetResponse();
                 return response.LastModified;
             }
+            catch (WebException webException)
+            {
+                // The error answer is closed too, so its connection goes back to the pool.
+                if (webException.Response != null)
+                {
+                    webException.Response.Close();
+                }
+                throw;
+            }
             finally
             {
                 if (response != null)

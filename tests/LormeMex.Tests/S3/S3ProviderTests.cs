@@ -208,6 +208,34 @@ namespace LormeMex.Tests.S3
         }
 
         [Fact]
+        public void AListingGoesOnWhileItsFolderIsRefreshed()
+        {
+            Guid folder = p.CreateFolder(Guid.Empty, "listing");
+            WriteFile(folder, "1.txt", "a");
+            WriteFile(folder, "2.txt", "b");
+            p.CreateFolder(folder, "x");
+            p.CreateFolder(folder, "y");
+            S3Folder listed = p.GetFolder(folder);
+            using (var files = listed.Files.GetEnumerator())
+            using (var folders = listed.Folders.GetEnumerator())
+            {
+                Assert.True(files.MoveNext() && folders.MoveNext());
+                p.FolderRefresh(folder);
+                Assert.True(files.MoveNext() && folders.MoveNext());
+            }
+        }
+
+        [Fact]
+        public void AMovedFolderReloadedFromItsKeyNamesItsNewParent()
+        {
+            Guid from = p.CreateFolder(Guid.Empty, "from"), to = p.CreateFolder(Guid.Empty, "to"), moved = p.CreateFolder(from, "moved");
+            string key = LormeMexS3Provider.FolderKey(p.GetFolder(from), moved);
+            S3FolderObject.New(p, key).Move(p.GetFolder(to));
+            Assert.False(p.KeyExists(key));
+            Assert.Equal(to, new S3FolderObject(p, LormeMexS3Provider.FolderKey(p.GetFolder(to), moved)).Parent.Guid);
+        }
+
+        [Fact]
         public void AttributesAndCompressionFlagsAreStored()
         {
             Guid folder = p.CreateFolder(Guid.Empty, "flags");
