@@ -18,8 +18,8 @@ namespace LormeMex.Auditor
         internal override void Process()
         {
             // Company and user names are escaped as path segments (a space as %20) because they
-            // are free text; the Guids need no encoding.
-            string url = string.Format (CultureInfo.InvariantCulture, "{0}/Audit/ApplicationInitialize/{1}/{2}/{3}", AuditWebSite, _applicationId, Uri.EscapeDataString(_companyName), Uri.EscapeDataString(_userName));
+            // are free text, a missing (null) name as an empty segment; the Guids need no encoding.
+            string url = string.Format (CultureInfo.InvariantCulture, "{0}/Audit/ApplicationInitialize/{1}/{2}/{3}", AuditWebSite, _applicationId, Uri.EscapeDataString(_companyName ?? string.Empty), Uri.EscapeDataString(_userName ?? string.Empty));
             Post(url);
         }
    }

@@ -24,11 +24,13 @@ namespace LormeMex.Tests.Auditor
         public void EachAuditReachesTheSiteWithThePathItsProcessBuilds()
         {
             _audit.ApplicationInitializeAudit(_a, "Acme & Sons", @"CORP\jo doe");
+            _audit.ApplicationInitializeAudit(_b, null, null);
             _audit.FileAudit(_a, _b, _c);
             _audit.FileSizeAudit(_c, 1048576);
             _audit.DeleteFileAudit(_c);
 
             Assert.True(Reached("/Audit/ApplicationInitialize/" + _a + "/Acme%20%26%20Sons/CORP%5Cjo%20doe"));
+            Assert.True(Reached("/Audit/ApplicationInitialize/" + _b + "//"));
             Assert.True(Reached("/Audit/File/" + _a + "/" + _b + "/" + _c));
             Assert.True(Reached("/Audit/FileSize/" + _c + "/1048576"));
             Assert.True(Reached("/Audit/FileDelete/" + _c));
