@@ -32,7 +32,7 @@ namespace LormeMex.Auditor
         /// <summary>
         /// Starts the shared timer on the first call; every later call finds it already running.
         /// </summary>
-        private static void Initalize()
+        private static void Initialize()
         {
             // see if we've started up the timer; the lock keeps two first calls from starting two
             lock (_timerLock)
@@ -56,10 +56,10 @@ namespace LormeMex.Auditor
                 // If Process throws, the loop stops and the exception leaves the handler; that
                 // item has already been dequeued and is not sent again, and items behind it wait
                 // for the next tick.
-                Audit a;
-                while (_auditQueue.TryDequeue(out a))
+                Audit audit;
+                while (_auditQueue.TryDequeue(out audit))
                 {
-                    a.Process();
+                    audit.Process();
                 }
             }
             finally
@@ -76,13 +76,13 @@ namespace LormeMex.Auditor
             // Each public method queues first and then makes sure the timer runs, so the first
             // event is still picked up on the first tick.
             _auditQueue.Enqueue(new ExtensionInitializeAudit(applicationId, providerId, extensionId, majorVersion, minorVersion, buildVersion, intradayVersion));
-            AuditService.Initalize();
+            AuditService.Initialize();
         }
         
         public void ApplicationInitializeAudit(Guid applicationId, string companyName, string userName)
         {
             _auditQueue.Enqueue (new ApplicationInitializeAudit (applicationId, companyName, userName));
-            AuditService.Initalize();
+            AuditService.Initialize();
         }
 
 
@@ -90,19 +90,19 @@ namespace LormeMex.Auditor
         public void DeleteFileAudit(Guid fileId)
         {
             _auditQueue.Enqueue (new FileDeleteAudit (fileId));
-            AuditService.Initalize();
+            AuditService.Initialize();
         }
 
         public void FileAudit(Guid extensionId, Guid folderId, Guid fileId)
         {
             _auditQueue.Enqueue (new FileAudit (extensionId, folderId, fileId));
-            AuditService.Initalize();
+            AuditService.Initialize();
         }
 
         public void FileSizeAudit(Guid fileId, Int64 size)
         {
             _auditQueue.Enqueue (new FileSizeAudit (fileId, size));
-            AuditService.Initalize();
+            AuditService.Initialize();
         }
         #endregion
     }
