@@ -31,14 +31,13 @@ namespace LormeMex.Auditor
         {
 
             OperatingSystem os = Environment.OSVersion;
-            PlatformID pid = os.Platform;
-            int maj = 0;
-            switch (pid)
+            int osVersion = 0;
+            switch (os.Platform)
             {
                 case PlatformID.Win32NT:
                     // Packs the OS version into one number as major * 100 + minor, e.g. 6.1 gives
                     // 601 and 10.0 gives 1000.
-                    maj = os.Version.Major * 100 + os.Version.Minor;
+                    osVersion = os.Version.Major * 100 + os.Version.Minor;
                     break;
                 default:
                     throw new InvalidOperationException("Unknown Operating System");
@@ -46,7 +45,7 @@ namespace LormeMex.Auditor
                         
             // The OS number goes last, after the four extension version parts; the invariant
             // culture keeps the integers free of locale formatting.
-            string url = string.Format (CultureInfo.InvariantCulture, "{0}/Audit/ExtensionInitialize/{1}/{2}/{3}/{4}/{5}/{6}/{7}/{8}", AuditWebSite, _applicationId, _providerId, _extensionId, _majorVersion, _minorVersion, _buildVersion, _intradayVersion, maj);
+            string url = string.Format (CultureInfo.InvariantCulture, "{0}/Audit/ExtensionInitialize/{1}/{2}/{3}/{4}/{5}/{6}/{7}/{8}", AuditWebSite, _applicationId, _providerId, _extensionId, _majorVersion, _minorVersion, _buildVersion, _intradayVersion, osVersion);
             Post(url);
         }
    }
