@@ -39,8 +39,8 @@ namespace LormeMex
 		/// <summary>
 		/// Only this constructor assigns ErrorCode to HResult.
 		/// </summary>
-		public GuidNotFoundException(Guid generic, string message)
-			: base(String.Format(System.Globalization.CultureInfo.CurrentCulture, "{{{0}}}: {1}", generic.ToString(), message))
+		public GuidNotFoundException(Guid guid, string message)
+			: base(String.Format(System.Globalization.CultureInfo.CurrentCulture, "{{{0}}}: {1}", guid.ToString(), message))
 		{
 			HResult = ErrorCode;
 		}
