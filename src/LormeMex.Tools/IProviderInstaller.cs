@@ -11,10 +11,9 @@ namespace LormeMex.Tools
     public interface IProviderInstaller
     {
         /// <summary>
-        /// The argument is an assembly display name despite its parameter name; use
-        /// InstallProviderFromFile for paths.
+        /// The argument is an assembly display name; use InstallProviderFromFile for paths.
         /// </summary>
-        void InstallProvider(string assemblyFileName, string licenseFile);
+        void InstallProvider(string assemblyName, string licenseFile);
 
         void InstallProviderFromFile(string assemblyFile, string licenseFile);
 
