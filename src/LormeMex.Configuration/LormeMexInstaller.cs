@@ -454,9 +454,9 @@ namespace LormeMex.Configuration
 			IntPtr pidlParent = IntPtr.Zero;
 			string uniquePath = String.Empty;
 
-			IntPtr pshellFolder;
-			NativeMethods.SHGetDesktopFolder(out pshellFolder);
-			IShellFolder shellFolder = (IShellFolder)System.Runtime.InteropServices.Marshal.GetTypedObjectForIUnknown(pshellFolder, typeof(IShellFolder));
+			IntPtr pdesktopFolder;
+			NativeMethods.SHGetDesktopFolder(out pdesktopFolder);
+			IShellFolder desktopFolder = (IShellFolder)System.Runtime.InteropServices.Marshal.GetTypedObjectForIUnknown(pdesktopFolder, typeof(IShellFolder));
 
 			IntPtr pidlComputer = IntPtr.Zero;
 			NativeMethods.SHGetSpecialFolderLocation(pidl, (int)NativeMethods.CSIDL.CSIDL_DRIVES, out pidlComputer);
@@ -464,8 +464,8 @@ namespace LormeMex.Configuration
 				throw new Exception("Unable to Get the PIDL For MyComputer");
 
 			IntPtr ppv;
-			shellFolder.BindToObject(pidlComputer, IntPtr.Zero, ref guid, out ppv);
-			IShellFolder desktopFolder = (IShellFolder)System.Runtime.InteropServices.Marshal.GetTypedObjectForIUnknown(ppv, typeof(IShellFolder));
+			desktopFolder.BindToObject(pidlComputer, IntPtr.Zero, ref guid, out ppv);
+			IShellFolder computerFolder = (IShellFolder)System.Runtime.InteropServices.Marshal.GetTypedObjectForIUnknown(ppv, typeof(IShellFolder));
 
 			// This uses the default lower-case GUID text inside braces.
 			uniquePath = String.Format("::{{{0}}}", extensionId);
@@ -473,24 +473,24 @@ namespace LormeMex.Configuration
 			IntPtr pidlExt = IntPtr.Zero;
 			uint pulEaten = 0;
 			NativeMethods.SFGAO attributes = 0;
-			desktopFolder.ParseDisplayName(pidl, pidlParent, uniquePath, ref pulEaten, out pidlExt, ref attributes);
+			computerFolder.ParseDisplayName(pidl, pidlParent, uniquePath, ref pulEaten, out pidlExt, ref attributes);
 			if (pidlExt == IntPtr.Zero)
 				throw new Exception("Unable to Get the PIDL For MyComputer");
 
 			NativeMethods.STRRET strret;
-			desktopFolder.GetDisplayNameOf(pidlExt, NativeMethods.SHGNO.INFOLDER, out strret);
+			computerFolder.GetDisplayNameOf(pidlExt, NativeMethods.SHGNO.INFOLDER, out strret);
 
 			// 260 characters is the buffer size handed to StrRetToBuf, so longer names are cut
 			// short.
 			StringBuilder sb = new StringBuilder(260);
 			NativeMethods.StrRetToBuf(ref strret, pidlExt, sb, 260);
 
+			System.Runtime.InteropServices.Marshal.ReleaseComObject(computerFolder);
 			System.Runtime.InteropServices.Marshal.ReleaseComObject(desktopFolder);
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(shellFolder);
 			// The raw interface pointers and item-identifier lists the shell handed out are
 			// released too.
 			System.Runtime.InteropServices.Marshal.Release(ppv);
-			System.Runtime.InteropServices.Marshal.Release(pshellFolder);
+			System.Runtime.InteropServices.Marshal.Release(pdesktopFolder);
 			System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pidlExt);
 			System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pidlComputer);
 
