@@ -341,10 +341,10 @@ namespace LormeMex.Configuration
 			}
 
 			IntPtr pidlComputer = IntPtr.Zero;
-			IntPtr pidlParent = IntPtr.Zero;
+			IntPtr hwndOwner = IntPtr.Zero;
 			// Explorer is told to refresh the My Computer folder so the new drive shows up without
 			// restarting the shell.
-			NativeMethods.SHGetSpecialFolderLocation(pidlParent, (int) NativeMethods.CSIDL.CSIDL_DRIVES, out pidlComputer);
+			NativeMethods.SHGetSpecialFolderLocation(hwndOwner, (int) NativeMethods.CSIDL.CSIDL_DRIVES, out pidlComputer);
 			if (pidlComputer == IntPtr.Zero)
 				throw new Exception("Unable to Get the PIDL For MyComputer");
 			NativeMethods.SHChangeNotify(HChangeNotifyEventID.SHCNE_UPDATEDIR, HChangeNotifyFlags.SHCNF_FLUSH, pidlComputer, IntPtr.Zero);
@@ -450,8 +450,8 @@ namespace LormeMex.Configuration
 			// Parsing "::{guid}" under My Computer yields the PIDL of the namespace extension, and
 			// its display name is then taken from the shell.
 			Guid guid = typeof(IShellFolder).GUID;
-			IntPtr pidl = IntPtr.Zero;
-			IntPtr pidlParent = IntPtr.Zero;
+			IntPtr hwnd = IntPtr.Zero;
+			IntPtr pbc = IntPtr.Zero;
 			string uniquePath = String.Empty;
 
 			IntPtr pdesktopFolder;
@@ -459,7 +459,7 @@ namespace LormeMex.Configuration
 			IShellFolder desktopFolder = (IShellFolder)System.Runtime.InteropServices.Marshal.GetTypedObjectForIUnknown(pdesktopFolder, typeof(IShellFolder));
 
 			IntPtr pidlComputer = IntPtr.Zero;
-			NativeMethods.SHGetSpecialFolderLocation(pidl, (int)NativeMethods.CSIDL.CSIDL_DRIVES, out pidlComputer);
+			NativeMethods.SHGetSpecialFolderLocation(hwnd, (int)NativeMethods.CSIDL.CSIDL_DRIVES, out pidlComputer);
 			if (pidlComputer == IntPtr.Zero)
 				throw new Exception("Unable to Get the PIDL For MyComputer");
 
@@ -473,7 +473,7 @@ namespace LormeMex.Configuration
 			IntPtr pidlExt = IntPtr.Zero;
 			uint pulEaten = 0;
 			NativeMethods.SFGAO attributes = 0;
-			computerFolder.ParseDisplayName(pidl, pidlParent, uniquePath, ref pulEaten, out pidlExt, ref attributes);
+			computerFolder.ParseDisplayName(hwnd, pbc, uniquePath, ref pulEaten, out pidlExt, ref attributes);
 			if (pidlExt == IntPtr.Zero)
 				throw new Exception("Unable to Get the PIDL For MyComputer");
 
