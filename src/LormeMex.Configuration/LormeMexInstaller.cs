@@ -280,20 +280,20 @@ namespace LormeMex.Configuration
 				{
 					using (RegistryKey microsoft = software.CreateSubKey("Microsoft", RegistryKeyPermissionCheck.ReadWriteSubTree))
 					{
-						using (RegistryKey wincurver = microsoft.CreateSubKey("Windows", RegistryKeyPermissionCheck.ReadWriteSubTree))
+						using (RegistryKey windows = microsoft.CreateSubKey("Windows", RegistryKeyPermissionCheck.ReadWriteSubTree))
 						{
-							using (RegistryKey cvk = wincurver.CreateSubKey("CurrentVersion", RegistryKeyPermissionCheck.ReadWriteSubTree))
+							using (RegistryKey currentVersion = windows.CreateSubKey("CurrentVersion", RegistryKeyPermissionCheck.ReadWriteSubTree))
 							{
 								try
 								{
 									// The Approved and Cached writes are best effort. Both keys are
 									// created when missing; a FileNotFoundException is swallowed so
 									// the Namespace entry is still written.
-									using (RegistryKey extKey = cvk.CreateSubKey("Shell Extensions\\Approved", RegistryKeyPermissionCheck.ReadWriteSubTree))
+									using (RegistryKey extKey = currentVersion.CreateSubKey("Shell Extensions\\Approved", RegistryKeyPermissionCheck.ReadWriteSubTree))
 									{
 										extKey.SetValue(String.Format(CultureInfo.InvariantCulture, "{{{0}}}", extension.ToString().ToUpper(CultureInfo.InvariantCulture)), extensionName);
 									}
-									using (RegistryKey extKey = cvk.CreateSubKey("Shell Extensions\\Cached", RegistryKeyPermissionCheck.ReadWriteSubTree))
+									using (RegistryKey extKey = currentVersion.CreateSubKey("Shell Extensions\\Cached", RegistryKeyPermissionCheck.ReadWriteSubTree))
 									{
 										// Each Cached value name is the extension GUID followed by
 										// an interface IID and a flag. The literal IIDs and the
@@ -307,7 +307,7 @@ namespace LormeMex.Configuration
 
 								// The Namespace entry under the current user is what makes the
 								// drive appear under My Computer.
-								using (RegistryKey nameKey = cvk.CreateSubKey("Explorer\\MyComputer\\Namespace\\", RegistryKeyPermissionCheck.ReadWriteSubTree))
+								using (RegistryKey nameKey = currentVersion.CreateSubKey("Explorer\\MyComputer\\Namespace\\", RegistryKeyPermissionCheck.ReadWriteSubTree))
 								{
 									using (RegistryKey extKey = nameKey.CreateSubKey(String.Format(CultureInfo.InvariantCulture, "{{{0}}}", extension.ToString().ToUpper(CultureInfo.InvariantCulture)), RegistryKeyPermissionCheck.ReadWriteSubTree))
 									{
