@@ -232,10 +232,10 @@ namespace LormeMex.Configuration
 							// A trailing backslash is appended only when missing, so the icon path
 							// never ends up with a doubled separator. For example, C:\Windows
 							// becomes C:\Windows\system32\shell32.dll,9.
-							string sSysDrive = Environment.GetEnvironmentVariable("SystemRoot");
-							if (sSysDrive[sSysDrive.Length - 1] != '\\')
-								sSysDrive += '\\';
-							defaultIcon.SetValue(string.Empty, string.Format(CultureInfo.InvariantCulture, "{0}system32\\shell32.dll,9", sSysDrive));
+							string systemRoot = Environment.GetEnvironmentVariable("SystemRoot");
+							if (systemRoot[systemRoot.Length - 1] != '\\')
+								systemRoot += '\\';
+							defaultIcon.SetValue(string.Empty, string.Format(CultureInfo.InvariantCulture, "{0}system32\\shell32.dll,9", systemRoot));
 						}
 						using (RegistryKey shellFolder = extKey.CreateSubKey("ShellFolder", RegistryKeyPermissionCheck.ReadWriteSubTree))
 						{
