@@ -257,9 +257,9 @@ namespace LormeMex.Configuration
 						}
 						// This records which provider backs the extension, in braced upper-case
 						// form.
-						using (RegistryKey LormeMexKey = extKey.CreateSubKey("LormeMexProvider", RegistryKeyPermissionCheck.ReadWriteSubTree))
+						using (RegistryKey providerKey = extKey.CreateSubKey("LormeMexProvider", RegistryKeyPermissionCheck.ReadWriteSubTree))
 						{
-							LormeMexKey.SetValue(string.Empty, String.Format(CultureInfo.InvariantCulture, "{{{0}}}", provider.ToString().ToUpper(CultureInfo.InvariantCulture)));
+							providerKey.SetValue(string.Empty, String.Format(CultureInfo.InvariantCulture, "{{{0}}}", provider.ToString().ToUpper(CultureInfo.InvariantCulture)));
 						}
 						using (RegistryKey shellEx = extKey.CreateSubKey("shellex", RegistryKeyPermissionCheck.ReadWriteSubTree))
 						{
@@ -673,7 +673,7 @@ namespace LormeMex.Configuration
 		public static ILormeMexInstallation GetInstallerFromExtensionId(Guid extensionId)
 		{
 			string extensionKey = String.Format(CultureInfo.InvariantCulture, @"{0}\Extensions\{1}", RegistryKey, extensionId.ToString());
-			Guid ProviderId = Guid.Empty;
+			Guid providerId = Guid.Empty;
 			using (RegistryKey user = Registry.CurrentUser)
 			{
 				using (RegistryKey key = user.OpenSubKey(extensionKey, RegistryKeyPermissionCheck.ReadSubTree))
@@ -681,10 +681,10 @@ namespace LormeMex.Configuration
 					// When the extension has no entry, this returns null instead of throwing.
 					if (key == null)
 						return null;
-					ProviderId = new Guid((string)key.GetValue("Provider"));
+					providerId = new Guid((string)key.GetValue("Provider"));
 				}
 			}
-			return LoadInstaller(ProviderId);
+			return LoadInstaller(providerId);
 		}
 
 		/// <summary>
