@@ -121,9 +121,9 @@ namespace LormeMex.Configuration
 				// This deletes the subkey named by provider.ToString(), which is lower-case.
 				// RegisterProvider created it upper-case, but registry key names are
 				// case-insensitive, so both refer to the same key.
-				using (RegistryKey providerkey = local.OpenSubKey(String.Format(CultureInfo.InvariantCulture, "{0}\\Providers", RegistryKey), RegistryKeyPermissionCheck.ReadWriteSubTree))
+				using (RegistryKey providersKey = local.OpenSubKey(String.Format(CultureInfo.InvariantCulture, "{0}\\Providers", RegistryKey), RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
-					providerkey.DeleteSubKeyTree(provider.ToString());
+					providersKey.DeleteSubKeyTree(provider.ToString());
 				}
 			}
 
