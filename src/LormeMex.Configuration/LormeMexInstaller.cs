@@ -128,9 +128,9 @@ namespace LormeMex.Configuration
 			}
 
 			List<string> extensions = new List<string>();
-			using (RegistryKey local = Registry.CurrentUser)
+			using (RegistryKey user = Registry.CurrentUser)
 			{
-				using (RegistryKey extensionsKey = local.CreateSubKey(String.Format(CultureInfo.InvariantCulture, "{0}\\Extensions", RegistryKey), RegistryKeyPermissionCheck.ReadWriteSubTree))
+				using (RegistryKey extensionsKey = user.CreateSubKey(String.Format(CultureInfo.InvariantCulture, "{0}\\Extensions", RegistryKey), RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
 					// Matching extensions are collected first and removed afterwards, so the
 					// subkeys are not deleted while this key is still being enumerated.
