@@ -707,8 +707,7 @@ namespace LormeMex.Configuration
 			// The provider id doubles as the COM CLSID, so the provider is created through COM
 			// activation.
 			Type providerType = System.Type.GetTypeFromCLSID(ProviderGetId(extensionId));
-			ILormeMex lormeMex = (ILormeMex)Activator.CreateInstance(providerType);
-			return lormeMex;
+			return (ILormeMex)Activator.CreateInstance(providerType);
 		}
 
 		/// <summary>
