@@ -359,12 +359,12 @@ namespace LormeMex.Configuration
         {
             // Extensions are read from the current user's hive, while providers come from the
             // machine hive.
-            using (var machineKey = Registry.CurrentUser)
+            using (var currentUserKey = Registry.CurrentUser)
             {
                 string keyName = string.Format(CultureInfo.InvariantCulture, @"{0}\{1}", LormeMexInstaller.RegistryKey, "Extensions");
                 // The subkey is opened for write access even though only its names are read, so a
                 // read-only account fails here.
-                using (var driveRoot = machineKey.OpenSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                using (var driveRoot = currentUserKey.OpenSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
                     string[] providerKeys = driveRoot.GetSubKeyNames();
                     foreach (var item in providerKeys)
