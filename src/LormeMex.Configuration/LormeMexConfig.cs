@@ -366,8 +366,8 @@ namespace LormeMex.Configuration
                 // read-only account fails here.
                 using (var driveRoot = currentUserKey.OpenSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
-                    string[] providerKeys = driveRoot.GetSubKeyNames();
-                    foreach (var item in providerKeys)
+                    string[] extensionKeys = driveRoot.GetSubKeyNames();
+                    foreach (var item in extensionKeys)
                     {
                         yield return new Guid(item);
                     }
