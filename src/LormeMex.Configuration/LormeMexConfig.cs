@@ -38,8 +38,7 @@ namespace LormeMex.Configuration
             get
             {
                 string runtimeDirectory = RuntimeEnvironment.GetRuntimeDirectory();
-                string result = Path.Combine(runtimeDirectory, @"config\LormeMex.config");
-                return result;
+                return Path.Combine(runtimeDirectory, @"config\LormeMex.config");
             }
         }
 
