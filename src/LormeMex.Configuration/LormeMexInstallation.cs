@@ -142,8 +142,8 @@ namespace LormeMex.Configuration {
 
         public static IXPathNavigable DefaultXmlDocument() {
             XmlDocument doc = new XmlDocument();
-            XmlDeclaration decleration = doc.CreateXmlDeclaration("1.0", null, null);
-            doc.AppendChild(decleration);
+            XmlDeclaration declaration = doc.CreateXmlDeclaration("1.0", null, null);
+            doc.AppendChild(declaration);
             XmlElement root = doc.CreateElement("LormeMex");
             doc.AppendChild(root);
             XmlElement version1 = doc.CreateElement("V1.0");
