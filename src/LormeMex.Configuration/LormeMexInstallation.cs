@@ -129,11 +129,11 @@ namespace LormeMex.Configuration {
         protected IXPathNavigable IXPathNavigable {
             get {
                 if(_IXPathNavigable == null) {
-                    byte[] b = ReadStore();
-                    if(b == null) {
+                    byte[] stored = ReadStore();
+                    if(stored == null) {
                         _IXPathNavigable = DefaultXmlDocument();
                     } else {
-                        _IXPathNavigable = LormeMexCrypto.DecryptXmlDocument(b);
+                        _IXPathNavigable = LormeMexCrypto.DecryptXmlDocument(stored);
                     }
                 }
                 return _IXPathNavigable;
