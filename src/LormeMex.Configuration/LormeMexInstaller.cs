@@ -449,7 +449,7 @@ namespace LormeMex.Configuration
 		{
 			// Parsing "::{guid}" under My Computer yields the PIDL of the namespace extension, and
 			// its display name is then taken from the shell.
-			Guid guid = typeof(IShellFolder).GUID;
+			Guid shellFolderIid = typeof(IShellFolder).GUID;
 			IntPtr hwnd = IntPtr.Zero;
 			IntPtr pbc = IntPtr.Zero;
 			string uniquePath = String.Empty;
@@ -464,7 +464,7 @@ namespace LormeMex.Configuration
 				throw new Exception("Unable to Get the PIDL For MyComputer");
 
 			IntPtr ppv;
-			desktopFolder.BindToObject(pidlComputer, IntPtr.Zero, ref guid, out ppv);
+			desktopFolder.BindToObject(pidlComputer, IntPtr.Zero, ref shellFolderIid, out ppv);
 			IShellFolder computerFolder = (IShellFolder)System.Runtime.InteropServices.Marshal.GetTypedObjectForIUnknown(ppv, typeof(IShellFolder));
 
 			// This uses the default lower-case GUID text inside braces.
