@@ -28,7 +28,7 @@ namespace LormeMex.S3Provider
         /// <summary>
         /// Separates a parent's part of a key from the item's part.
         /// </summary>
-        internal const char DirectorySeperator = '/';
+        internal const char DirectorySeparator = '/';
 
         const string FolderPrefix = "fo";
         const string FilePrefix = "fi";
@@ -58,7 +58,7 @@ namespace LormeMex.S3Provider
 
         static string ChildPrefix(Guid parentId, string prefix)
         {
-            return FolderPrefix + parentId.ToString() + DirectorySeperator + prefix;
+            return FolderPrefix + parentId.ToString() + DirectorySeparator + prefix;
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace LormeMex.S3Provider
 
         static string BlockKeys(Guid fileId)
         {
-            return BlockPrefix + fileId.ToString() + DirectorySeperator;
+            return BlockPrefix + fileId.ToString() + DirectorySeparator;
         }
 
         #endregion
@@ -203,7 +203,7 @@ namespace LormeMex.S3Provider
         /// </summary>
         private string FindKey(string prefix, Guid id)
         {
-            string ending = DirectorySeperator + prefix + id.ToString();
+            string ending = DirectorySeparator + prefix + id.ToString();
             foreach (string key in ListKeys(FolderPrefix))
                 if (key.EndsWith(ending, StringComparison.Ordinal))
                     return key;
@@ -347,7 +347,7 @@ namespace LormeMex.S3Provider
             string key = FindKey(FilePrefix, fileId);
             if (key == null)
                 return null;
-            S3Folder folder = GetFolder(new Guid(key.Substring(FolderPrefix.Length, key.LastIndexOf(DirectorySeperator) - FolderPrefix.Length)));
+            S3Folder folder = GetFolder(new Guid(key.Substring(FolderPrefix.Length, key.LastIndexOf(DirectorySeparator) - FolderPrefix.Length)));
             file = new S3File(this, folder.Guid, fileId);
             AddFileToCache(file);
             return file;

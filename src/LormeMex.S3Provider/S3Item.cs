@@ -100,7 +100,7 @@ namespace LormeMex.S3Provider
         {
             lock (_masterDictionaryLock)
             {
-                int i = key.LastIndexOf(LormeMexS3Provider.DirectorySeperator);
+                int i = key.LastIndexOf(LormeMexS3Provider.DirectorySeparator);
                 Guid id = new Guid(key.Substring(i + 3));
                 // Returns the cached instance for a known id, ignoring the key passed in, so a
                 // stale key never replaces a live object.
@@ -163,7 +163,7 @@ namespace LormeMex.S3Provider
         /// </summary>
         internal S3FolderObject(LormeMexS3Provider lormeMexS3Provider, string key) : base(lormeMexS3Provider)
         {
-            int i = key.LastIndexOf(LormeMexS3Provider.DirectorySeperator);
+            int i = key.LastIndexOf(LormeMexS3Provider.DirectorySeparator);
             _guid = new Guid(key.Substring(i + 3));
             LoadMetadata(key);
             // Folder reads metadata; with no "folder" entry the parent resolves to the root.
@@ -418,7 +418,7 @@ namespace LormeMex.S3Provider
         {
             lock (_masterDictionaryLock)
             {
-                int i = key.LastIndexOf(LormeMexS3Provider.DirectorySeperator);
+                int i = key.LastIndexOf(LormeMexS3Provider.DirectorySeparator);
                 Guid id = new Guid(key.Substring(i + 3));
                 if (_masterDictionary.ContainsKey(id))
                     return _masterDictionary[id];
@@ -444,7 +444,7 @@ namespace LormeMex.S3Provider
         internal S3FileObject(LormeMexS3Provider lormeMexS3Provider, string key)
             : base(lormeMexS3Provider)
         {
-            int i = key.LastIndexOf(LormeMexS3Provider.DirectorySeperator);
+            int i = key.LastIndexOf(LormeMexS3Provider.DirectorySeparator);
             _guid = new Guid(key.Substring(i + 3));
             // The parent id is read from between the first two characters and the last separator,
             // so the key is expected as a two-character prefix, parent id, separator, file id.
