@@ -163,20 +163,20 @@ namespace LormeMex.S3Provider
                 headers.Add(AmazonUtility.ALTERNATIVE_DATE_HEADER, AmazonUtility.GetHttpDate());
             }
 
-            string canonicalStrinvg = AmazonUtility.MakeCanonicalString( bucket, key, query, request );
-            string encodedCanonical = AmazonUtility.Encode( this.SecretAccessKey, canonicalStrinvg, false );
+            string canonicalString = AmazonUtility.MakeCanonicalString( bucket, key, query, request );
+            string encodedCanonical = AmazonUtility.Encode( this.SecretAccessKey, canonicalString, false );
             // The header value takes the form "AWS <access key id>:<signature>".
             headers.Add( "Authorization", "AWS " + this.AccessKeyId + ":" + encodedCanonical );
         }
 
         private void BrowseBucketForm_Load( object sender, EventArgs e )
         {
-            this.LoadBuckListView();
+            this.LoadBucketListView();
             // OK stays disabled until a bucket is selected.
             this.SetControlStates();
         }
 
-        private void LoadBuckListView()
+        private void LoadBucketListView()
         {
             Int32 retries = 0;
             this.Cursor = Cursors.WaitCursor;
@@ -378,7 +378,7 @@ namespace LormeMex.S3Provider
 
             // Reloads so the new bucket appears, then selects the item whose name matches. If none
             // matches, nothing is selected.
-            this.LoadBuckListView();
+            this.LoadBucketListView();
 
             foreach( ListViewItem item in bucketListView.Items )
             {

@@ -40,7 +40,7 @@ namespace LormeMex.S3Provider
         /// <summary>
         /// The retry count is accepted but never read; exactly one fetch is made.
         /// </summary>
-        protected void LoadMetadata(string key, int retrys)
+        protected void LoadMetadata(string key, int retries)
         {
             // The check runs outside the lock, so two threads can both fetch; the later result
             // replaces the earlier and clears the dirty flag.

@@ -14,7 +14,7 @@ namespace LormeMex.S3Provider
         private LormeMexS3Provider _lormeMexS3Provider;
         private Guid _guid = Guid.NewGuid();
         private bool _committed = false;
-        private int _sequeuene = 0;
+        private int _sequence = 0;
         private readonly object _lock = new object();
         private int _writtenBytes = 0;
 
@@ -51,9 +51,9 @@ namespace LormeMex.S3Provider
                     var block = new byte[_file.BlockSize];
                     _memoryStream.Position = 0;
                     _memoryStream.Read(block, 0, _file.BlockSize);
-                    _lormeMexS3Provider.WriteBlock(_file, _sequeuene, block);
+                    _lormeMexS3Provider.WriteBlock(_file, _sequence, block);
                     _writtenBytes = _writtenBytes + block.Length;
-                    _sequeuene++;
+                    _sequence++;
 
                     var newMemoryStream = new MemoryStream();
 
@@ -94,7 +94,7 @@ namespace LormeMex.S3Provider
                 var block = new byte[amountRemaining];
                 _memoryStream.Position = 0;
                 _memoryStream.Read(block, 0, amountRemaining);
-                _lormeMexS3Provider.WriteBlock(_file, _sequeuene, block);
+                _lormeMexS3Provider.WriteBlock(_file, _sequence, block);
                 _writtenBytes = _writtenBytes + block.Length;
 
                 // Adds only the bytes written through this stream to the file's earlier size.
