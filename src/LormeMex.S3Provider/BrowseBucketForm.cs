@@ -49,7 +49,7 @@ namespace LormeMex.S3Provider
             this.okButton.TabIndex = 1;
             this.okButton.Text = "OK";
             this.okButton.UseVisualStyleBackColor = true;
-            this.okButton.Click += new System.EventHandler( this.button1_Click );
+            this.okButton.Click += new System.EventHandler( this.okButton_Click );
             // 
             // cancelButton
             // 
@@ -60,7 +60,7 @@ namespace LormeMex.S3Provider
             this.cancelButton.TabIndex = 2;
             this.cancelButton.Text = "Cancel";
             this.cancelButton.UseVisualStyleBackColor = true;
-            this.cancelButton.Click += new System.EventHandler( this.button2_Click );
+            this.cancelButton.Click += new System.EventHandler( this.cancelButton_Click );
             // 
             // newBucketButton
             // 
@@ -349,14 +349,14 @@ namespace LormeMex.S3Provider
             }
         }
 
-        private void button1_Click( object sender, EventArgs e )
+        private void okButton_Click( object sender, EventArgs e )
         {
             this.Bucket = (String)bucketListView.SelectedItems[0].Tag;
             this.DialogResult = DialogResult.OK;
             this.Close();
         }
 
-        private void button2_Click( object sender, EventArgs e )
+        private void cancelButton_Click( object sender, EventArgs e )
         {
             this.DialogResult = DialogResult.Cancel;
             this.Close();

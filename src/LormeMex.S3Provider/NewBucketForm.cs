@@ -225,7 +225,7 @@ namespace LormeMex.S3Provider
         /// checks run in order and only the first failing rule is reported. Empty text shows no
         /// error.
         /// </summary>
-        void textBox1_TextChanged(object sender, EventArgs e)
+        void bucketNameTextBox_TextChanged(object sender, EventArgs e)
         {
             if (toolTip != null)
             {
@@ -264,7 +264,7 @@ namespace LormeMex.S3Provider
         /// Ctrl+V get through; anything else is swallowed with a beep. Pasted text is not filtered
         /// here, but TextChanged still validates it.
         /// </summary>
-        void textBox1_KeyPress(object sender, KeyPressEventArgs e)
+        void bucketNameTextBox_KeyPress(object sender, KeyPressEventArgs e)
         {
             if (e.KeyChar >= 'a' && e.KeyChar <= 'z') return;
             if (e.KeyChar >= '0' && e.KeyChar <= '9') return;
@@ -329,8 +329,8 @@ namespace LormeMex.S3Provider
             this.bucketNameTextBox.Name = "bucketNameTextBox";
             this.bucketNameTextBox.Size = new System.Drawing.Size(206, 20);
             this.bucketNameTextBox.TabIndex = 4;
-            this.bucketNameTextBox.TextChanged += new System.EventHandler(this.textBox1_TextChanged);
-            this.bucketNameTextBox.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.textBox1_KeyPress);
+            this.bucketNameTextBox.TextChanged += new System.EventHandler(this.bucketNameTextBox_TextChanged);
+            this.bucketNameTextBox.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.bucketNameTextBox_KeyPress);
             //
             // label1
             //
