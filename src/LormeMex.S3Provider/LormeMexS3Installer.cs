@@ -56,11 +56,11 @@ namespace LormeMex.S3Provider
         {
             // This is the assembly that called this method, not this one. It is used only in the
             // log text.
-            System.Reflection.Assembly currentAssembly = System.Reflection.Assembly.GetCallingAssembly();
+            System.Reflection.Assembly callingAssembly = System.Reflection.Assembly.GetCallingAssembly();
 
             if (EventLog != null)
             {
-                EventLog.WriteEntry(String.Format("Registering Provider: '{0}' Provider Guid: '{1}' Assembly: '{2}'", ProviderName, ProviderGuid, currentAssembly.FullName),
+                EventLog.WriteEntry(String.Format("Registering Provider: '{0}' Provider Guid: '{1}' Assembly: '{2}'", ProviderName, ProviderGuid, callingAssembly.FullName),
                     System.Diagnostics.EventLogEntryType.Information);
             }
 

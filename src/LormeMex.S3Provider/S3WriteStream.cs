@@ -59,15 +59,15 @@ namespace LormeMex.S3Provider
 
                     // Copies the bytes after the uploaded block into a new stream, whose position
                     // ends at its end so the next Write appends.
-                    int length = 0;
+                    int nextByte = 0;
                     do
                     {
-                        length = _memoryStream.ReadByte();
-                        if (length != -1)
+                        nextByte = _memoryStream.ReadByte();
+                        if (nextByte != -1)
                         {
-                            newMemoryStream.WriteByte((byte)length);
+                            newMemoryStream.WriteByte((byte)nextByte);
                         }
-                    } while (length != -1);
+                    } while (nextByte != -1);
 
                     _memoryStream = newMemoryStream;
                 }
