@@ -626,7 +626,7 @@ namespace LormeMex.S3Provider
         public bool FolderExists(Guid folder)
         {
             S3Folder found = GetFolder(folder);
-            return found != null && found.Exist;
+            return found != null && found.Exists;
         }
 
         public long FileGetSize(Guid file)

@@ -458,7 +458,7 @@ namespace LormeMex.S3Provider
             }
         }
 
-        internal bool Exist { get { return _folderObject.Exist; } }
+        internal bool Exists { get { return _folderObject.Exists; } }
 
         /// <summary>
         /// Matches names exactly, case included, unlike FindFile(string), which ignores case.

@@ -404,7 +404,7 @@ namespace LormeMex.S3Provider
             }
         }
         internal bool HasChanged { get { return !_lormeMexS3Provider.KeyGetLastModified(Key).Equals(_lastModified); } }
-        internal bool Exist { get { return _lormeMexS3Provider.KeyExists(Key); } }
+        internal bool Exists { get { return _lormeMexS3Provider.KeyExists(Key); } }
     }
     /// <summary>
     /// File record keyed by its id and shared per id like folders; the parent id may come from the
