@@ -209,18 +209,18 @@ namespace LormeMex.S3Provider
 
                     foreach( XPathNavigator node in navigator.Select( "//s3:ListAllMyBucketsResult/s3:Buckets/s3:Bucket", manager ) )
                     {
-                        XPathNavigator p = node.SelectSingleNode( "s3:Name", manager );
-                        XPathNavigator q = node.SelectSingleNode( "s3:CreationDate", manager );
-                        DateTime creationDate = DateTime.Parse( q.Value );
-                        ListViewItem item = new ListViewItem( p.Value );
+                        XPathNavigator nameNode = node.SelectSingleNode( "s3:Name", manager );
+                        XPathNavigator creationDateNode = node.SelectSingleNode( "s3:CreationDate", manager );
+                        DateTime creationDate = DateTime.Parse( creationDateNode.Value );
+                        ListViewItem item = new ListViewItem( nameNode.Value );
                         // Tag holds the bucket name that OK, double-click and the new-bucket
                         // selection read back.
-                        item.Tag = p.Value;
+                        item.Tag = nameNode.Value;
 
                         item.SubItems.Add( creationDate.ToShortDateString() );
 
                         // Each bucket costs one more signed request, with its own retry loop.
-                        item.SubItems.Add( GetBucketLocation( p.Value ) );
+                        item.SubItems.Add( GetBucketLocation( nameNode.Value ) );
 
                         bucketListView.Items.Add( item );
 
@@ -234,24 +234,24 @@ namespace LormeMex.S3Provider
                 }
                 catch( WebException e )
                 {
-                    AmazonException ae = new AmazonException( e );
-                    if( LormeMexS3Provider.IsTerminalCode( ae.ClientCode ) )
+                    AmazonException amazonException = new AmazonException( e );
+                    if( LormeMexS3Provider.IsTerminalCode( amazonException.ClientCode ) )
                     {
-                        LormeMexS3Provider.HandleAmazonS3Exception( ae.ClientCode, ae );
+                        LormeMexS3Provider.HandleAmazonS3Exception( amazonException.ClientCode, amazonException );
                     }
 
                     // Credential errors are raised as CredentialsException rather than retried,
                     // since the same keys would fail again.
-                    if( LormeMexS3Provider.IsCredentialsCode( ae.ClientCode ) )
+                    if( LormeMexS3Provider.IsCredentialsCode( amazonException.ClientCode ) )
                     {
-                        throw new CredentialsException( ae.Message );
+                        throw new CredentialsException( amazonException.Message );
                     }
 
                     // On the eleventh failed attempt the error goes to the provider's handler
                     // instead of another retry.
                     if( retries >= 11 )
                     {
-                        LormeMexS3Provider.HandleAmazonS3Exception( ae.ClientCode, ae );
+                        LormeMexS3Provider.HandleAmazonS3Exception( amazonException.ClientCode, amazonException );
                     }
                     // Waits 2^retries milliseconds: 2 ms after the first failure, doubling up to
                     // 1024 ms after the tenth.
@@ -315,22 +315,22 @@ namespace LormeMex.S3Provider
                     }
                     return result;
                 }
-                catch( WebException we )
+                catch( WebException webException )
                 {
-                    AmazonException e = new AmazonException( we );
+                    AmazonException amazonException = new AmazonException( webException );
                     // These codes come from the keys themselves, so they are rethrown at once;
                     // repeating the request cannot succeed.
-                    switch( e.Code )
+                    switch( amazonException.Code )
                     {
                         case "InvalidAccessKeyId":
                         case "SignatureDoesNotMatch":
                         case "NotSignedUp":
-                            throw e;
+                            throw amazonException;
                     }
 
                     if( retries >= 11 )
                     {
-                        throw e;
+                        throw amazonException;
                     }
                     System.Threading.Thread.Sleep( (Int32)Math.Pow( 2, retries ) );
                     continue;

@@ -75,9 +75,9 @@ namespace LormeMex.S3Provider
 
         internal S3ReadStream BeginRead()
         {
-            S3ReadStream r = new S3ReadStream();
-            r.BeginRead(_lormeMexS3Provider, this);
-            return r;
+            S3ReadStream readStream = new S3ReadStream();
+            readStream.BeginRead(_lormeMexS3Provider, this);
+            return readStream;
         }
         internal void Save()
         {

@@ -332,14 +332,14 @@ namespace LormeMex.S3Provider
             folder.FillFolderList();
 
             List<S3Folder> deletedFolderList = new List<S3Folder>();
-            foreach (S3Folder fold in folder._folderList.Values)
+            foreach (S3Folder subfolder in folder._folderList.Values)
             {
-                deletedFolderList.Add(fold);
+                deletedFolderList.Add(subfolder);
             }
 
-            foreach (S3Folder fold in deletedFolderList)
+            foreach (S3Folder subfolder in deletedFolderList)
             {
-                folder.Delete(fold);
+                folder.Delete(subfolder);
             }
 
             _lormeMexS3Provider.DeleteObject(folder.Key);

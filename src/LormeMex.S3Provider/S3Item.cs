@@ -106,9 +106,9 @@ namespace LormeMex.S3Provider
                 // stale key never replaces a live object.
                 if (_masterDictionary.ContainsKey(id))
                     return _masterDictionary[id];
-                S3FolderObject o = new S3FolderObject(lormeMexS3Provider, key);
-                _masterDictionary.Add(id, o);
-                return o;
+                S3FolderObject folderObject = new S3FolderObject(lormeMexS3Provider, key);
+                _masterDictionary.Add(id, folderObject);
+                return folderObject;
             }
         }
         /// <summary>
@@ -122,9 +122,9 @@ namespace LormeMex.S3Provider
                 Guid id = Guid.Empty;
                 if (_masterDictionary.ContainsKey(id))
                     return _masterDictionary[id];
-                S3FolderObject o = new S3FolderObject(lormeMexS3Provider, null, id);
-                _masterDictionary.Add(id, o);
-                return o;
+                S3FolderObject folderObject = new S3FolderObject(lormeMexS3Provider, null, id);
+                _masterDictionary.Add(id, folderObject);
+                return folderObject;
             }
         }
         internal static S3FolderObject New(LormeMexS3Provider lormeMexS3Provider, S3Folder folder, Guid guid)
@@ -133,9 +133,9 @@ namespace LormeMex.S3Provider
             {
                 if (_masterDictionary.ContainsKey(guid))
                     return _masterDictionary[guid];
-                S3FolderObject o = new S3FolderObject(lormeMexS3Provider, folder, guid);
-                _masterDictionary.Add(guid, o);
-                return o;
+                S3FolderObject folderObject = new S3FolderObject(lormeMexS3Provider, folder, guid);
+                _masterDictionary.Add(guid, folderObject);
+                return folderObject;
             }
         }
         /// <summary>
@@ -148,9 +148,9 @@ namespace LormeMex.S3Provider
             {
                 if (_masterDictionary.ContainsKey(guid))
                     return _masterDictionary[guid];
-                S3FolderObject o = new S3FolderObject(lormeMexS3Provider, folder, guid, folderName);
-                _masterDictionary.Add(guid, o);
-                return o;
+                S3FolderObject folderObject = new S3FolderObject(lormeMexS3Provider, folder, guid, folderName);
+                _masterDictionary.Add(guid, folderObject);
+                return folderObject;
             }
         }
         private Guid _nextObjectGuid = Guid.Empty;
@@ -422,9 +422,9 @@ namespace LormeMex.S3Provider
                 Guid id = new Guid(key.Substring(i + 3));
                 if (_masterDictionary.ContainsKey(id))
                     return _masterDictionary[id];
-                S3FileObject o = new S3FileObject(lormeMexS3Provider, key);
-                _masterDictionary.Add(id, o);
-                return o;
+                S3FileObject fileObject = new S3FileObject(lormeMexS3Provider, key);
+                _masterDictionary.Add(id, fileObject);
+                return fileObject;
             }
         }
         internal static S3FileObject New(LormeMexS3Provider lormeMexS3Provider, Guid folderId, Guid guid)
@@ -433,9 +433,9 @@ namespace LormeMex.S3Provider
             {
                 if (_masterDictionary.ContainsKey(guid))
                     return _masterDictionary[guid];
-                S3FileObject o = new S3FileObject(lormeMexS3Provider, folderId, guid);
-                _masterDictionary.Add(guid, o);
-                return o;
+                S3FileObject fileObject = new S3FileObject(lormeMexS3Provider, folderId, guid);
+                _masterDictionary.Add(guid, fileObject);
+                return fileObject;
             }
         }
         private Guid _nextObjectGuid = Guid.Empty;

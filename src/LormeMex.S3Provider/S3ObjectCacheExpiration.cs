@@ -63,18 +63,18 @@ namespace LormeMex.S3Provider
 
         private void AddAuthorizationHeader(WebRequest request, string bucket, string key, SortedList query)
         {
-            var myWebHeaderCollection = (request as HttpWebRequest).Headers;
+            var headers = (request as HttpWebRequest).Headers;
 
             // A date header that is already present is kept, so the signature covers that value.
-            if (myWebHeaderCollection[AmazonUtility.ALTERNATIVE_DATE_HEADER] == null)
+            if (headers[AmazonUtility.ALTERNATIVE_DATE_HEADER] == null)
             {
-                myWebHeaderCollection.Add(AmazonUtility.ALTERNATIVE_DATE_HEADER, AmazonUtility.GetHttpDate());
+                headers.Add(AmazonUtility.ALTERNATIVE_DATE_HEADER, AmazonUtility.GetHttpDate());
             }
 
             var canonicalString = AmazonUtility.MakeCanonicalString(bucket, key, query, request);
             var encodedCanonical = AmazonUtility.Encode(SecretAccessKey, canonicalString, false);
 
-            myWebHeaderCollection.Add("Authorization", "AWS " + AccessKeyId + ":" + encodedCanonical);
+            headers.Add("Authorization", "AWS " + AccessKeyId + ":" + encodedCanonical);
         }
 
         internal DateTime KeyGetLastModified(string key)

@@ -264,11 +264,11 @@ namespace LormeMex.S3Provider
                 for (int currentBlock = startBlock; currentBlock < endBlock; currentBlock++)
                 {
                     // get block
-                    byte[] bytes2 = null;
+                    byte[] block = null;
                     if (LormeMexS3Provider.BlockExists(File, currentBlock))
-                        bytes2 = LormeMexS3Provider.ReadBlock(File, currentBlock);
+                        block = LormeMexS3Provider.ReadBlock(File, currentBlock);
                     else // the first or last block beyond current length
-                        bytes2 = new byte[File.BlockSize];
+                        block = new byte[File.BlockSize];
                     // handle the last Block
                     int copyCount = File.BlockSize - startBlockPosition;
                     if (_position + copyCount > endPosition)
@@ -278,10 +278,10 @@ namespace LormeMex.S3Provider
                         copyCount = (int)(endPosition - Position);
                     }
                     // The source offset is the number of bytes already written in this call.
-                    Array.Copy(bytes, (int)(_position - startPosition), bytes2, startBlockPosition, copyCount);
+                    Array.Copy(bytes, (int)(_position - startPosition), block, startBlockPosition, copyCount);
                     _position += copyCount;
                     // write block
-                    LormeMexS3Provider.WriteBlock(File, currentBlock, bytes2);
+                    LormeMexS3Provider.WriteBlock(File, currentBlock, block);
                     startBlockPosition = 0;
                 }
                 // Update size
