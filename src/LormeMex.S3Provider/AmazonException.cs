@@ -30,8 +30,7 @@ namespace LormeMex.S3Provider
                // stands in as the code and ErrorMessage stays null.
                if (responseStream != Stream.Null)
                {
-                  XPathDocument doc = new XPathDocument(responseStream);
-                  XPathNavigator xPath = doc.CreateNavigator();
+                  XPathNavigator xPath = new XPathDocument(responseStream).CreateNavigator();
                   // An element the body lacks leaves its property null.
                   System.Xml.XPath.XPathNavigator codeNode = xPath.SelectSingleNode("//Error/Code");
                   Code = codeNode == null ? null : codeNode.Value;

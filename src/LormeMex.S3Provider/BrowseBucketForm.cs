@@ -188,8 +188,7 @@ namespace LormeMex.S3Provider
                 {
                     retries++;
 
-                    string url = string.Format( "{0}", LormeMexS3Credentials.AmazonUrl );
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create( url );
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create( LormeMexS3Credentials.AmazonUrl );
                     request.Method = "GET";
 
                     // An empty bucket and key with no query address the service root, which lists
@@ -197,11 +196,9 @@ namespace LormeMex.S3Provider
                     AddAuthorizationHeader(request, string.Empty, string.Empty, null );
 
                     response = (HttpWebResponse)request.GetResponse();
-                    Stream stream = response.GetResponseStream();
-                    XmlTextReader xmlReader = new XmlTextReader( stream );
+                    XmlTextReader xmlReader = new XmlTextReader( response.GetResponseStream() );
                     xmlReader.XmlResolver = null;
-                    XPathDocument document = new XPathDocument( xmlReader );
-                    XPathNavigator navigator = document.CreateNavigator();
+                    XPathNavigator navigator = new XPathDocument( xmlReader ).CreateNavigator();
                     XmlNamespaceManager manager = new XmlNamespaceManager( navigator.NameTable );
                     // Bucket elements live in this namespace; without the "s3" prefix bound here
                     // the XPath below matches nothing.

@@ -43,8 +43,7 @@ namespace LormeMex.S3Provider
         /// </summary>
         void AddAuthorizationHeader(WebRequest request, string bucket, string key, SortedList query)
         {
-            HttpWebRequest httpWebRequest = request as HttpWebRequest;
-            WebHeaderCollection webHeaderCollection = httpWebRequest.Headers;
+            WebHeaderCollection webHeaderCollection = (request as HttpWebRequest).Headers;
             // A date header that is already set is kept rather than duplicated.
             if (webHeaderCollection[AmazonUtility.ALTERNATIVE_DATE_HEADER] == null)
                 webHeaderCollection.Add(AmazonUtility.ALTERNATIVE_DATE_HEADER, AmazonUtility.GetHttpDate());
@@ -146,8 +145,7 @@ namespace LormeMex.S3Provider
                 try
                 {
                     retries++;
-                    string url = string.Format("{0}", LormeMexS3Credentials.AmazonBucketUrl(bucket));
-                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(LormeMexS3Credentials.AmazonBucketUrl(bucket));
                     httpWebRequest.Method = "PUT";
                     this.AddAuthorizationHeader(httpWebRequest, bucket, string.Empty, null);
                     httpWebRequest.KeepAlive = false; // otherwise the connection is kept open forever
@@ -158,10 +156,9 @@ namespace LormeMex.S3Provider
                         createBucketConfiguration.AppendFormat("<LocationConstraint>{0}</LocationConstraint>\r\n", LocationConstraint);
                         createBucketConfiguration.Append("</CreateBucketConfiguration>\r\n");
                     }
-                    ASCIIEncoding asciiEncoding = new ASCIIEncoding();
                     // ASCII is enough because the body holds only the fixed XML and one of the
                     // mapped constraint values.
-                    byte[] byteArray = asciiEncoding.GetBytes(createBucketConfiguration.ToString().ToCharArray());
+                    byte[] byteArray = new ASCIIEncoding().GetBytes(createBucketConfiguration.ToString().ToCharArray());
                     httpWebRequest.ContentLength = byteArray.Length;
                     using (System.IO.Stream requestStream = httpWebRequest.GetRequestStream())
                     {

@@ -35,8 +35,7 @@ namespace LormeMex.S3Provider
             {
                 try
                 {
-                    bool locked = _fileObject.IsLocked;
-                    return !locked;
+                    return !_fileObject.IsLocked;
                 }
                 catch { return false; }
             }

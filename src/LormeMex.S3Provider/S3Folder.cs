@@ -271,12 +271,9 @@ namespace LormeMex.S3Provider
                 sortedList.Add("blocksize", bufferSize.ToString());
             }
 
-            string key = LormeMexS3Provider.FileKey(this, guid);
-            _lormeMexS3Provider.PutObject(key, sortedList);
+            _lormeMexS3Provider.PutObject(LormeMexS3Provider.FileKey(this, guid), sortedList);
 
-            S3File returnValue = new S3File(_lormeMexS3Provider, this.Guid, guid);
-
-            return returnValue;
+            return new S3File(_lormeMexS3Provider, this.Guid, guid);
         }
 
         internal string Key { get { return _folderObject.Key; } }

@@ -307,10 +307,8 @@ namespace LormeMex.S3Provider
                 throw new System.InvalidOperationException(string.Format("Current Length is {0} unable to truncate to {1}.", this.Length, length));
             else if (length == this.Length)
                 return; // nothing to do
-            long startPos = length;
-            long endPos = this.Length;
-            int startBlock = (int)(startPos / File.BlockSize);
-            int endBlock = ((int)(endPos / File.BlockSize)) + 1; // Add one for maybe block, block exist verification will ensure we're not too greedy
+            int startBlock = (int)(length / File.BlockSize);
+            int endBlock = ((int)(this.Length / File.BlockSize)) + 1; // Add one for maybe block, block exist verification will ensure we're not too greedy
             // We'll need to Write Zeros here so long as this is not at the end of a block
             if (LormeMexS3Provider.BlockExists(File, startBlock))
             {
