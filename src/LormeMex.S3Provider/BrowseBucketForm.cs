@@ -154,7 +154,7 @@ namespace LormeMex.S3Provider
 
         private void AddAuthorizationHeader( WebRequest request, string bucket, string key , SortedList query )
         {
-            WebHeaderCollection headers = ((HttpWebRequest)request).Headers;
+            WebHeaderCollection headers = request.Headers;
             // The date header is added only when absent, so a date set earlier is kept. It must
             // exist before the canonical string is built, because that string is made from the
             // request's headers.

@@ -43,7 +43,7 @@ namespace LormeMex.S3Provider
         /// </summary>
         void AddAuthorizationHeader(WebRequest request, string bucket, string key, SortedList query)
         {
-            WebHeaderCollection webHeaderCollection = (request as HttpWebRequest).Headers;
+            WebHeaderCollection webHeaderCollection = request.Headers;
             // A date header that is already set is kept rather than duplicated.
             if (webHeaderCollection[AmazonUtility.ALTERNATIVE_DATE_HEADER] == null)
                 webHeaderCollection.Add(AmazonUtility.ALTERNATIVE_DATE_HEADER, AmazonUtility.GetHttpDate());
@@ -204,7 +204,7 @@ namespace LormeMex.S3Provider
                     // Runs on the success path too, because the return inside try still passes
                     // through finally.
                     if (response != null)
-                        ((IDisposable)response).Dispose();
+                        response.Dispose();
                 }
             }
         }

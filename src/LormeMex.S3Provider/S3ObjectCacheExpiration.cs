@@ -63,7 +63,7 @@ namespace LormeMex.S3Provider
 
         private void AddAuthorizationHeader(WebRequest request, string bucket, string key, SortedList query)
         {
-            var headers = (request as HttpWebRequest).Headers;
+            var headers = request.Headers;
 
             // A date header that is already present is kept, so the signature covers that value.
             if (headers[AmazonUtility.ALTERNATIVE_DATE_HEADER] == null)
@@ -107,7 +107,7 @@ namespace LormeMex.S3Provider
             {
                 if (response != null)
                 {
-                    ((IDisposable)response).Dispose();
+                    response.Dispose();
                 }
             }
         }
