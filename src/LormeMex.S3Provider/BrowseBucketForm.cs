@@ -17,9 +17,9 @@ namespace LormeMex.S3Provider
         private System.Windows.Forms.Button cancelButton;
         private System.Windows.Forms.Button newBucketButton;
         private ListView bucketListView;
-        private ColumnHeader columnHeader1;
-        private ColumnHeader columnHeader2;
-        private ColumnHeader columnHeader3;
+        private ColumnHeader nameColumnHeader;
+        private ColumnHeader dateColumnHeader;
+        private ColumnHeader locationColumnHeader;
 
         protected override void Dispose( bool disposing )
         {
@@ -36,9 +36,9 @@ namespace LormeMex.S3Provider
             this.cancelButton = new System.Windows.Forms.Button();
             this.newBucketButton = new System.Windows.Forms.Button();
             this.bucketListView = new System.Windows.Forms.ListView();
-            this.columnHeader1 = new System.Windows.Forms.ColumnHeader();
-            this.columnHeader2 = new System.Windows.Forms.ColumnHeader();
-            this.columnHeader3 = new System.Windows.Forms.ColumnHeader();
+            this.nameColumnHeader = new System.Windows.Forms.ColumnHeader();
+            this.dateColumnHeader = new System.Windows.Forms.ColumnHeader();
+            this.locationColumnHeader = new System.Windows.Forms.ColumnHeader();
             this.SuspendLayout();
             // 
             // okButton
@@ -75,9 +75,9 @@ namespace LormeMex.S3Provider
             // bucketListView
             // 
             this.bucketListView.Columns.AddRange( new System.Windows.Forms.ColumnHeader[] {
-            this.columnHeader1,
-            this.columnHeader2,
-            this.columnHeader3} );
+            this.nameColumnHeader,
+            this.dateColumnHeader,
+            this.locationColumnHeader} );
             this.bucketListView.Dock = System.Windows.Forms.DockStyle.Top;
             this.bucketListView.FullRowSelect = true;
             this.bucketListView.Location = new System.Drawing.Point( 10, 10 );
@@ -90,19 +90,19 @@ namespace LormeMex.S3Provider
             this.bucketListView.SelectedIndexChanged += new System.EventHandler( this.bucketListView_SelectedIndexChanged );
             this.bucketListView.DoubleClick += new System.EventHandler( this.bucketListView_DoubleClick );
             // 
-            // columnHeader1
+            // nameColumnHeader
             // 
-            this.columnHeader1.Text = "Name";
-            this.columnHeader1.Width = 124;
+            this.nameColumnHeader.Text = "Name";
+            this.nameColumnHeader.Width = 124;
             // 
-            // columnHeader2
+            // dateColumnHeader
             // 
-            this.columnHeader2.Text = "Date";
-            this.columnHeader2.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
+            this.dateColumnHeader.Text = "Date";
+            this.dateColumnHeader.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             // 
-            // columnHeader3
+            // locationColumnHeader
             // 
-            this.columnHeader3.Text = "Location";
+            this.locationColumnHeader.Text = "Location";
             // 
             // BrowseBucketForm
             // 
