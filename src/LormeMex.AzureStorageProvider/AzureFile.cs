@@ -255,19 +255,19 @@ namespace LormeMex.AzureStorageProvider
             get
             {
                 var results = new List<AzureDataObject>();
-                // Argument order gives "F", Seperator, the upper-case guid, then
-                // SequeneceSeperator. This must match DataKey, because blob names are
+                // Argument order gives "F", Separator, the upper-case guid, then
+                // SequenceSeparator. This must match DataKey, because blob names are
                 // case-sensitive.
                 string prefix =
-                    string.Format("{0}{2}{1}{3}", "F", Guid.ToString().ToUpper(), LormeMexAzureStorageProvider.Seperator,
-                                  LormeMexAzureStorageProvider.SequeneceSeperator);
+                    string.Format("{0}{2}{1}{3}", "F", Guid.ToString().ToUpper(), LormeMexAzureStorageProvider.Separator,
+                                  LormeMexAzureStorageProvider.SequenceSeparator);
                 foreach (BlobProperties dataObject in _lormeMexProvider.BlobContainer.ListBlobs(prefix, false))
                 {
-                    int loc = dataObject.Name.LastIndexOf(LormeMexAzureStorageProvider.SequeneceSeperator);
+                    int loc = dataObject.Name.LastIndexOf(LormeMexAzureStorageProvider.SequenceSeparator);
                     if (loc == -1)
                         throw new ProviderException(new Guid("{34A72DAB-5285-4649-A271-A215ECC996DE}"),
                                                     string.Format("Unable to find the squence number in: {0}", dataObject.Name));
-                    // The sequence is the text after the last SequeneceSeperator. int.Parse throws
+                    // The sequence is the text after the last SequenceSeparator. int.Parse throws
                     // if it is not a number.
                     int sequence = int.Parse(dataObject.Name.Substring(loc + 1));
                     results.Add(new AzureDataObject(_lormeMexProvider, _folder, this, sequence));

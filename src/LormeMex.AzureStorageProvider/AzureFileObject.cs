@@ -19,7 +19,7 @@ namespace LormeMex.AzureStorageProvider
             // The folder guid lies between the first two characters and the last directory
             // separator. The file guid starts three characters past that separator. These offsets
             // must match the layout FileKey produces.
-            int pos = key.LastIndexOf(LormeMexAzureStorageProvider.DirectorySeperator);
+            int pos = key.LastIndexOf(LormeMexAzureStorageProvider.DirectorySeparator);
             _guid = new Guid(key.Substring(pos + 3));
             Guid _folderGuid = new Guid(key.Substring(2, pos - 2));
             _folder = _lormeMexProvider.GetFolder(_folderGuid);

@@ -172,7 +172,7 @@ namespace LormeMex.AzureStorageProvider
 
         private static Guid IdOf(string key)
         {
-            return new Guid(key.Substring(key.LastIndexOf(LormeMexAzureStorageProvider.DirectorySeperator) + 3));
+            return new Guid(key.Substring(key.LastIndexOf(LormeMexAzureStorageProvider.DirectorySeparator) + 3));
         }
 
         private bool GetFlag(string name)

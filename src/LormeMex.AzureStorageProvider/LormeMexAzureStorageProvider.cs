@@ -24,21 +24,21 @@ namespace LormeMex.AzureStorageProvider
         #endregion LormeMexAzureStorageProvider class Constructors
         #region Keys
 
-        internal const char Seperator = '_';
-        internal const char SequeneceSeperator = '.';
-        internal const char DirectorySeperator = '/';
+        internal const char Separator = '_';
+        internal const char SequenceSeparator = '.';
+        internal const char DirectorySeparator = '/';
 
         /// <summary>
-        /// "F", Seperator, the upper-case file id, SequeneceSeperator, the sequence: the prefix
+        /// "F", Separator, the upper-case file id, SequenceSeparator, the sequence: the prefix
         /// AzureFile.DataObjects lists, then the number it reads back.
         /// </summary>
         internal static string DataKey(Guid file, int sequence)
         {
-            return string.Format("F{0}{1}{2}{3}", Seperator, file.ToString().ToUpper(), SequeneceSeperator, sequence);
+            return string.Format("F{0}{1}{2}{3}", Separator, file.ToString().ToUpper(), SequenceSeparator, sequence);
         }
 
         /// <summary>
-        /// Two characters, the folder id, DirectorySeperator, two characters, the file id: the
+        /// Two characters, the folder id, DirectorySeparator, two characters, the file id: the
         /// layout AzureFileObject(provider, key) reads back.
         /// </summary>
         internal static string FileKey(AzureFolder folder, Guid file)
@@ -59,7 +59,7 @@ namespace LormeMex.AzureStorageProvider
         /// </summary>
         internal static string ChildPrefix(Guid folder, string kind)
         {
-            return string.Format("D{0}{1}{2}{3}{0}", Seperator, folder.ToString().ToUpper(), DirectorySeperator, kind);
+            return string.Format("D{0}{1}{2}{3}{0}", Separator, folder.ToString().ToUpper(), DirectorySeparator, kind);
         }
 
         #endregion Keys
@@ -150,7 +150,7 @@ namespace LormeMex.AzureStorageProvider
             string key = FindKey("D", folderId);
             if (key == null)
                 return null;
-            folder = new AzureFolder(this, GetFolder(new Guid(key.Substring(2, key.LastIndexOf(DirectorySeperator) - 2))), folderId);
+            folder = new AzureFolder(this, GetFolder(new Guid(key.Substring(2, key.LastIndexOf(DirectorySeparator) - 2))), folderId);
             AddFolderToCache(folder);
             return folder;
         }
@@ -181,8 +181,8 @@ namespace LormeMex.AzureStorageProvider
         /// </summary>
         private string FindKey(string kind, Guid id)
         {
-            string suffix = string.Format("{0}{1}{2}{3}", DirectorySeperator, kind, Seperator, id.ToString().ToUpper());
-            foreach (BlobProperties blob in _blobContainer.ListBlobs("D" + Seperator, false))
+            string suffix = string.Format("{0}{1}{2}{3}", DirectorySeparator, kind, Separator, id.ToString().ToUpper());
+            foreach (BlobProperties blob in _blobContainer.ListBlobs("D" + Separator, false))
                 if (blob.Name.EndsWith(suffix, StringComparison.Ordinal))
                     return blob.Name;
             return null;
