@@ -291,13 +291,13 @@ namespace LormeMex.AzureStorageProvider
         /// otherwise those bytes are copied out. Each chunk costs two requests: the chunk itself
         /// and the metadata save.
         /// </summary>
-        internal void WriteDataObject(byte[] bytes, long count, int sequenece)
+        internal void WriteDataObject(byte[] bytes, long count, int sequence)
         {
             Guid id = Guid.NewGuid();
             var nameValueCollection = new NameValueCollection(1);
             nameValueCollection.Add("compressedSize", count.ToString());
 
-            string dataKey = LormeMexAzureStorageProvider.DataKey(Guid, sequenece);
+            string dataKey = LormeMexAzureStorageProvider.DataKey(Guid, sequence);
             BlobProperties blobProperties = new BlobProperties(dataKey);
             blobProperties.Metadata = nameValueCollection;
 
