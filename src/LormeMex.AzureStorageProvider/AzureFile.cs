@@ -293,12 +293,10 @@ namespace LormeMex.AzureStorageProvider
         /// </summary>
         internal void WriteDataObject(byte[] bytes, long count, int sequence)
         {
-            Guid id = Guid.NewGuid();
             var nameValueCollection = new NameValueCollection(1);
             nameValueCollection.Add("compressedSize", count.ToString());
 
-            string dataKey = LormeMexAzureStorageProvider.DataKey(Guid, sequence);
-            BlobProperties blobProperties = new BlobProperties(dataKey);
+            BlobProperties blobProperties = new BlobProperties(LormeMexAzureStorageProvider.DataKey(Guid, sequence));
             blobProperties.Metadata = nameValueCollection;
 
             byte[] writeBytes = null;
@@ -310,8 +308,7 @@ namespace LormeMex.AzureStorageProvider
                 Array.Copy(bytes, writeBytes, count);
             }
 
-            BlobContents contents = new BlobContents(writeBytes);
-            _lormeMexProvider.BlobContainer.CreateBlob(blobProperties, contents, false);
+            _lormeMexProvider.BlobContainer.CreateBlob(blobProperties, new BlobContents(writeBytes), false);
             // Accumulates across writes, so TruncateAndLock must reset it to 0 before a rewrite.
             _fileObject.CompressedFileSize += count;
             Save();

@@ -21,8 +21,7 @@ namespace LormeMex.AzureStorageProvider
             // must match the layout FileKey produces.
             int pos = key.LastIndexOf(LormeMexAzureStorageProvider.DirectorySeparator);
             _guid = new Guid(key.Substring(pos + 3));
-            Guid _folderGuid = new Guid(key.Substring(2, pos - 2));
-            _folder = _lormeMexProvider.GetFolder(_folderGuid);
+            _folder = _lormeMexProvider.GetFolder(new Guid(key.Substring(2, pos - 2)));
             LoadMetadata(key);
         }
 
