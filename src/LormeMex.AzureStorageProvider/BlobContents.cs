@@ -41,7 +41,7 @@ namespace LormeMex.AzureStorageProvider
                 int index = 0;
                 do
                 {
-                    bytesRead = stream.Read(bytes, index, (int)(bytes.Length - index));
+                    bytesRead = stream.Read(bytes, index, bytes.Length - index);
                     index += bytesRead;
                 } while (bytesRead > 0);
             }
