@@ -20,7 +20,7 @@ namespace LormeMex.AzureStorageProvider
         }
 
         #endregion AzureDataObject class Constructors
-        #region Methodes
+        #region Methods
 
         /// <summary>
         /// The blob's content, one request.
@@ -39,7 +39,7 @@ namespace LormeMex.AzureStorageProvider
             return _sequence.CompareTo(other._sequence);
         }
 
-        #endregion Methodes
+        #endregion Methods
         #region Properties
 
         internal override string Key

@@ -221,7 +221,7 @@ namespace LormeMex.AzureStorageProvider
         #endregion
 
         #endregion
-        #region Methodes
+        #region Methods
 
         #region Public/Internal Methods
 

@@ -11,7 +11,7 @@ namespace LormeMex.AzureStorageProvider
     /// </summary>
     internal class AzureFileObject : AzureObject
     {
-        #region AzureFile class Constructors
+        #region AzureFileObject class Constructors
 
         internal AzureFileObject(LormeMexAzureStorageProvider lormeMexAzureProvider, string key)
             : base(lormeMexAzureProvider)
@@ -47,7 +47,7 @@ namespace LormeMex.AzureStorageProvider
         }
 
         #endregion
-        #region Methodes
+        #region Methods
 
         #region Public/Internal Methods
 
@@ -67,7 +67,7 @@ namespace LormeMex.AzureStorageProvider
 
         #endregion
 
-        #endregion Methodes
+        #endregion Methods
 
         #region Properties
 

@@ -44,7 +44,7 @@ namespace LormeMex.AzureStorageProvider
         }
 
         #endregion AzureFolder class Constructors
-        #region Methodes
+        #region Methods
 
         #region Public/Internal Methods
 
@@ -189,7 +189,7 @@ namespace LormeMex.AzureStorageProvider
             Save();
         }
 
-        #endregion Methodes
+        #endregion Methods
         #region Properties
 
         internal Guid Guid

@@ -26,7 +26,7 @@ namespace LormeMex.AzureStorageProvider
         }
 
         #endregion AzureObject class Constructors
-        #region Methodes
+        #region Methods
 
         protected void LoadMetadata()
         {
@@ -66,7 +66,7 @@ namespace LormeMex.AzureStorageProvider
             _metaDataDirty = false;
         }
 
-        #endregion Methodes
+        #endregion Methods
         #region Properties
 
         internal abstract string Key { get; }

@@ -10,7 +10,7 @@ namespace LormeMex.AzureStorageProvider
     /// </summary>
     internal class AzureReadStream
     {
-        #region Methodes
+        #region Methods
 
         /// <summary>
         /// Lists the file's data objects once, here. The provider is not needed beyond what the file
@@ -68,7 +68,7 @@ namespace LormeMex.AzureStorageProvider
             _currentBytes = null;
         }
 
-        #endregion Methodes
+        #endregion Methods
         #region Properties
 
         internal long Position
