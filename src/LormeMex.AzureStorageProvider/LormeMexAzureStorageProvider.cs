@@ -551,19 +551,19 @@ namespace LormeMex.AzureStorageProvider
             return GetFolder(folder).Archived;
         }
 
-        public void FolderSetHidden(Guid file, bool hide)
+        public void FolderSetHidden(Guid folder, bool hide)
         {
-            GetFolder(file).Hidden = hide;
+            GetFolder(folder).Hidden = hide;
         }
 
-        public void FolderSetArchived(Guid file, bool archive)
+        public void FolderSetArchived(Guid folder, bool archive)
         {
-            GetFolder(file).Archived = archive;
+            GetFolder(folder).Archived = archive;
         }
 
-        public void FolderSetSystem(Guid file, bool system)
+        public void FolderSetSystem(Guid folder, bool system)
         {
-            GetFolder(file).SystemAttribute = system;
+            GetFolder(folder).SystemAttribute = system;
         }
 
         #endregion ILormeMexAttributes Members

@@ -883,11 +883,11 @@ namespace LormeMex.S3Provider
 
         public bool FolderGetArchived(Guid folder) { return FolderOf(folder).Archived; }
 
-        public void FolderSetHidden(Guid file, bool hide) { FolderOf(file).Hidden = hide; }
+        public void FolderSetHidden(Guid folder, bool hide) { FolderOf(folder).Hidden = hide; }
 
-        public void FolderSetArchived(Guid file, bool archive) { FolderOf(file).Archived = archive; }
+        public void FolderSetArchived(Guid folder, bool archive) { FolderOf(folder).Archived = archive; }
 
-        public void FolderSetSystem(Guid file, bool system) { FolderOf(file).SystemAttribute = system; }
+        public void FolderSetSystem(Guid folder, bool system) { FolderOf(folder).SystemAttribute = system; }
 
         #endregion
 

@@ -43,10 +43,10 @@ namespace LormeMex
 
         bool FolderGetArchived(Guid folder);
 
-        void FolderSetHidden(Guid file, bool hide);
+        void FolderSetHidden(Guid folder, bool hide);
 
-        void FolderSetArchived(Guid file, bool archive);
+        void FolderSetArchived(Guid folder, bool archive);
 
-        void FolderSetSystem(Guid file, bool system);
+        void FolderSetSystem(Guid folder, bool system);
     }
 }
